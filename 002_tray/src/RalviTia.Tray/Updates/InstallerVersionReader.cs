@@ -1,0 +1,3 @@
+namespace RalviTia.Updates;
+
+internal sealed record InstallerVersion(Version Version, string ProductName);

@@ -1,0 +1,7 @@
+namespace RalviTia;
+
+internal interface IProtectionSourceLease : IDisposable
+{
+    string Path { get; }
+    void VerifyUnchanged();
+}

@@ -1,0 +1,16 @@
+using RalviTia.IpcProtocol;
+
+namespace RalviTia;
+
+internal interface IStartupRepairHost
+{
+    string ServiceExecutable { get; }
+    bool UpgradePending { get; }
+    bool ComponentsPresent { get; }
+    StartupServiceSnapshot Read();
+    void CreateAutomatic();
+    void ConfigureAutomatic();
+    void ClearSessionSuppression();
+    void Start();
+    void WaitUntilRunning();
+}

@@ -1,0 +1,9 @@
+using RalviTia.VirtualDisks;
+
+namespace RalviTia;
+
+internal enum ListedItemKind
+{
+    Folder,
+    VirtualDisk
+}
