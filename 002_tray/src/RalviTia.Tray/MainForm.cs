@@ -107,7 +107,7 @@ internal sealed partial class MainForm : AccessibleForm
             ResumeTrayAsync();
             activation?.Listen(this, ShowFromTray);
             if (!startHidden || activationRequested) PresentInterface();
-            NativeSpeech.Startup(force: true);
+            NativeSpeech.Startup(prompt: true);
             var configured = await EnsureMasterConfiguredAsync();
             if (configured)
             {

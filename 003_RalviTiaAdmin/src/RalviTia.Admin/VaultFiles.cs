@@ -70,7 +70,7 @@ internal static class VaultFiles
         foreach(var(path,directory)in Walk(root))
         {
             token.ThrowIfCancellationRequested();
-            var security=directory?VaultAccess.Directory(deletionGuard):VaultAccess.File(deletionGuard);
+            FileSystemSecurity security=directory?VaultAccess.Directory(deletionGuard):VaultAccess.File(deletionGuard);
             SetSecurity(path,directory,security);
         }
     }

@@ -21,8 +21,8 @@ internal static class ListArtwork
             if (e.Index < 0 || e.Index >= list.Items.Count) return;
             bool high = WinForms.SystemInformation.HighContrast;
             bool selected = (e.State & WinForms.DrawItemState.Selected) != 0;
-            Color back = selected ? high ? WinForms.SystemColors.Highlight : AppAppearance.Selection : list.BackColor;
-            Color fore = selected && high ? WinForms.SystemColors.HighlightText : list.ForeColor;
+            Color back = selected ? high ? SystemColors.Highlight : AppAppearance.Selection : list.BackColor;
+            Color fore = selected && high ? SystemColors.HighlightText : list.ForeColor;
             using var brush = new SolidBrush(back); e.Graphics.FillRectangle(brush, e.Bounds);
             int icon = (int)(30 * list.DeviceDpi / 96F), inset = (int)(10 * list.DeviceDpi / 96F);
             Rectangle iconBounds = new(e.Bounds.Left + inset, e.Bounds.Top + (e.Bounds.Height - icon) / 2, icon, icon);

@@ -319,7 +319,7 @@ internal static class VaultTransfer
 
     public static List<(string Path, VaultNode Node)> Enumerate(VaultStore store, CancellationToken token)
     {
-        var result = new List<(string, VaultNode)>();
+        var result = new List<(string Path, VaultNode Node)>();
         var stack = new Stack<(string Path, VaultNode Node)>();
         var visited = new HashSet<string>();
         stack.Push((".", store.Get("00000000000000000000000000000000")));

@@ -49,8 +49,8 @@ internal sealed class Worker : BackgroundService
             },
             QueuePrompt,
             stoppingToken,
-            onPromptFinished: FinishPrompt,
-            timeoutProvider: () => TimeSpan.FromSeconds(AppSettings.Load().PasswordTimeoutSeconds));
+            finishedPrompt: FinishPrompt,
+            readPasswordTimeout: () => TimeSpan.FromSeconds(AppSettings.Load().PasswordTimeoutSeconds));
         foreach (string old in Directory.EnumerateFiles(dataDirectory, "unlock-request-*.json")) File.Delete(old);
         var cancellation = ListenForCancellations(stoppingToken);
         jobs = new BackgroundJobManager(stoppingToken);
