@@ -172,7 +172,7 @@ internal sealed class VirtualDiskOpenWizard : AccessibleForm
         for (var page = 0;;)
         {
             using var json = JsonDocument.Parse((await Send("vhd-volumes", new() { Id = id, Page = page++ })).Message);
-            current.Volumes.AddRange(JsonSerializer.Deserialize<List<VirtualDiskVolume>>(json.RootElement.GetProperty("Items").GetRawText()) ?? []);
+            current.Volumes.AddRange(JsonSerializer.Deserialize<List<VirtualDiskVolume>>(json.RootElement.GetProperty("Volumes").GetRawText()) ?? []);
             if (!json.RootElement.GetProperty("HasMore").GetBoolean()) break;
         }
         volumes = current.Volumes;

@@ -18,6 +18,13 @@ internal sealed class ProtectedFileSystem : Ptfs
     bool unmounting;
     readonly byte[] virtualSecurity;
 
+    public ProtectedFileSystem(ProtectedFolderRecord record, AuthorizationBroker broker)
+    {
+        this.record = record;
+        this.broker = broker;
+        virtualSecurity = SecurityDescriptorBytes.ToBinary(new System.Security.AccessControl.RawSecurityDescriptor("O:BAG:SYD:P(A;;FA;;;SY)(A;;FA;;;BA)(A;;FA;;;AU)"));
+    }
+
     void BeginOpen()
     {
         lock (lifecycle)
