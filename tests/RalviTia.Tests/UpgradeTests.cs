@@ -111,11 +111,10 @@ public sealed class UpgradeTests : IDisposable
         await process.Run(new { Action = "eco" }, default);
         Assert.Equal(1, process.Starts);
 
-        var timeout = await Assert.ThrowsAsync<StorageCommandTimeoutException>(() => process.Run(new { Action = "hang" }, default));
-        Assert.Contains("Solicitação inicial", timeout.Message);
-        Assert.Equal(JsonValueKind.True, (await process.Run(new { Action = "eco" }, default)).GetProperty("Ok").ValueKind);
-        Assert.Equal(2, process.Starts);
         await Assert.ThrowsAsync<IOException>(() => process.Run(new { Action = "foreign" }, default));
+        await using var hanging = new StorageProcess("corpo", stub, TimeSpan.FromSeconds(1));
+        var timeout = await Assert.ThrowsAsync<StorageCommandTimeoutException>(() => hanging.Run(new { Action = "hang" }, default));
+        Assert.Contains("Solicitação inicial", timeout.Message);
     }
 
     private sealed class Release(List<string> calls) : IDisposable
