@@ -545,7 +545,7 @@ internal sealed partial class MainForm : AccessibleForm
 
     private async Task UnlockWithPasswordAsync(ProtectedFolderRecord item, bool automaticRequest, UnlockRequest? request = null)
     {
-        var previousWindow = automaticRequest ? ForegroundHelper.CaptureWindow() : IntPtr.Zero;
+        var previousWindow = automaticRequest ? ForegroundHelper.CaptureWindow() : 0;
         var expiresAt = automaticRequest && request is not null
             ? request.ExpiresAt ?? request.CreatedAt.AddSeconds(30)
             : DateTimeOffset.UtcNow.AddSeconds(AppSettings.Load().PasswordTimeoutSeconds);

@@ -250,7 +250,7 @@ internal sealed class HelpKeyboardHook : IDisposable
             {
                 NativeHelpMessage message = (NativeHelpMessage)Marshal.PtrToStructure(lParam, typeof(NativeHelpMessage));
                 bool keyMessage = message.Message == WmKeyDown || message.Message == WmSysKeyDown;
-                if (keyMessage && handleKey((Keys)message.WParam.ToInt32() | Control.ModifierKeys, (message.LParam.ToInt64() & (1 << 30)) != 0))
+                if (keyMessage && handleKey((Keys)(int)message.WParam | Control.ModifierKeys, ((long)message.LParam & (1 << 30)) != 0))
                 {
                     // Consome a tecla: o controle focalizado não começa a digitar quando F4 liga/desliga.
                     message.Message = 0;

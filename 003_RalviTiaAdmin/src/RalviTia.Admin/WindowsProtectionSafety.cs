@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using RalviTia.Admin;
 
 namespace RalviTia;
 
@@ -27,7 +26,7 @@ internal static class ProtectionPathPolicy
 // hold the user's profile, RalviTia's reserved areas and folders synchronised
 // with cloud clients. A cloud configuration that cannot be read asks the user
 // to accept the risk (CloudRiskPolicy).
-internal static class WindowsProtectionSafety
+internal static partial class WindowsProtectionSafety
 {
     public static string Check(string path)
     {
@@ -36,25 +35,9 @@ internal static class WindowsProtectionSafety
         return root;
     }
 
-    public static IProtectionSourceLease Open(string root, int? session, string? callerSid, bool requireExisting,
-        CancellationToken token, bool cloudRiskAcknowledged)
-    {
-        string path = ProtectionPathPolicy.NormalizeInput(root);
-        using (var notes = new CloudDiscoveryNotes())
-        {
-            Refuse(path, Rules(callerSid));
-            CloudRiskPolicy.Demand(path, notes.Providers, cloudRiskAcknowledged);
-        }
-        token.ThrowIfCancellationRequested();
-        if (requireExisting && !Directory.Exists(path)) throw new DirectoryNotFoundException("A pasta não existe: " + path);
-        StorageOrganizer.NoLinks(path);
-        return new Lease(path, StorageIdentity.Read(path));
-    }
-
     internal static void Refuse(string path, IEnumerable<ProtectionPathRule> rules)
     {
         if (path.Length <= 3) throw new UnauthorizedAccessException("A raiz de um disco não pode ser protegida.");
-        if (StorageLayout.Reserved(path)) throw new UnauthorizedAccessException("Essa pasta pertence à área reservada do RalviTia.");
         foreach (var rule in rules)
         {
             bool same = path.Equals(rule.Path, StringComparison.OrdinalIgnoreCase);
@@ -114,19 +97,5 @@ internal static class WindowsProtectionSafety
                 foreach (var folder in CloudProtectionPaths.Nextcloud(JsonFiles.ReadText(file))) Add(folder, "Nextcloud", ProtectionPathRuleKind.CloudTree);
         });
         return rules;
-    }
-
-    private sealed class Lease(string path, string identity) : IProtectionSourceLease
-    {
-        public string Path { get; } = path;
-
-        public void VerifyUnchanged()
-        {
-            StorageOrganizer.NoLinks(Path);
-            if (StorageIdentity.Read(Path) != identity)
-                throw new IOException("A pasta foi substituída durante a conferência. Nada foi alterado.");
-        }
-
-        public void Dispose() { }
     }
 }

@@ -14,8 +14,8 @@ internal static class ListArtwork
     public static void Attach(WinForms.ListBox list, Func<int, ItemArtwork> artwork)
     {
         list.DrawMode = WinForms.DrawMode.OwnerDrawFixed; list.IntegralHeight = false;
-        void Measure() { list.ItemHeight = Math.Max(list.Font.Height + 14, (int)(42 * list.DeviceDpi / 96F)); list.Invalidate(); }
-        Measure(); list.FontChanged += (_, _) => Measure(); list.DpiChangedAfterParent += (_, _) => Measure();
+        void Measure() { using var g = Graphics.FromHwnd(IntPtr.Zero); list.ItemHeight = Math.Max(list.Font.Height + 14, (int)(42 * g.DpiX / 96F)); list.Invalidate(); }
+        Measure(); list.FontChanged += (_, _) => Measure();
         list.DrawItem += (_, e) =>
         {
             if (e.Index < 0 || e.Index >= list.Items.Count) return;
@@ -24,7 +24,7 @@ internal static class ListArtwork
             Color back = selected ? high ? SystemColors.Highlight : AppAppearance.Selection : list.BackColor;
             Color fore = selected && high ? SystemColors.HighlightText : list.ForeColor;
             using var brush = new SolidBrush(back); e.Graphics.FillRectangle(brush, e.Bounds);
-            int icon = (int)(30 * list.DeviceDpi / 96F), inset = (int)(10 * list.DeviceDpi / 96F);
+            int icon = (int)(30 * e.Graphics.DpiX / 96F), inset = (int)(10 * e.Graphics.DpiX / 96F);
             Rectangle iconBounds = new(e.Bounds.Left + inset, e.Bounds.Top + (e.Bounds.Height - icon) / 2, icon, icon);
             Draw(e.Graphics, iconBounds, artwork(e.Index), high, fore, back);
             Rectangle text = new(iconBounds.Right + inset, e.Bounds.Top,

@@ -103,7 +103,7 @@ internal sealed class InstallerUpdateSource : IUpdateSource, IDisposable
         var contentLength = response.Content.Headers.ContentLength;
         if (contentLength > 16 * 1024)
             throw new InvalidDataException("O arquivo de atualização ultrapassa o tamanho permitido.");
-        await using var input = await response.Content.ReadAsStreamAsync(token);
+        using var input = await response.Content.ReadAsStreamAsync(token);
         using var bytes = new MemoryStream();
         var buffer = new byte[2 * 1024];
         while (true)
@@ -201,7 +201,7 @@ internal sealed class InstallerUpdateSource : IUpdateSource, IDisposable
                         throw new InvalidDataException(
                             "A versão baixada mudou. Procure atualizações novamente antes de instalar.");
                     string digest;
-                    await using (var file = File.OpenRead(temporary))
+                    using (var file = File.OpenRead(temporary))
                         digest = Convert.ToHexString(await SHA256.HashDataAsync(file, token));
                     if (candidate.Release is { } release && digest != release.Sha256)
                         throw new InvalidDataException(
@@ -255,8 +255,8 @@ internal sealed class InstallerUpdateSource : IUpdateSource, IDisposable
         if (modified is { } expectedModified &&
             expectedModified != response.Content.Headers.LastModified)
             throw new IOException("O instalador mudou durante o download.");
-        await using var input = await response.Content.ReadAsStreamAsync(token);
-        await using var output = new FileStream(
+        using var input = await response.Content.ReadAsStreamAsync(token);
+        using var output = new FileStream(
             path, FileMode.CreateNew, FileAccess.Write,
             FileShare.None, 64 * 1024, FileOptions.Asynchronous);
         var buffer = new byte[64 * 1024];
@@ -364,7 +364,7 @@ internal sealed class InstallerUpdateSource : IUpdateSource, IDisposable
     {
         if (response.Content.Headers.ContentLength is { } actual && actual != count)
             throw new InvalidDataException("Parte do instalador com tamanho inválido.");
-        await using var input = await response.Content.ReadAsStreamAsync(token);
+        using var input = await response.Content.ReadAsStreamAsync(token);
         var bytes = new byte[count];
         using var idle = CancellationTokenSource.CreateLinkedTokenSource(token);
         // Stalled I/O is retryable/cancellable.
@@ -376,7 +376,7 @@ internal sealed class InstallerUpdateSource : IUpdateSource, IDisposable
     internal static Task<InstallerVersion> ReadFileAsync(string path, CancellationToken token) =>
         InstallerVersionReader.ReadAsync(async (offset, count, cancellation) =>
         {
-            await using var file = new FileStream(
+            using var file = new FileStream(
                 path, FileMode.Open, FileAccess.Read, FileShare.Read,
                 4096, FileOptions.RandomAccess | FileOptions.Asynchronous);
             if (offset < 0 || offset + count > file.Length)

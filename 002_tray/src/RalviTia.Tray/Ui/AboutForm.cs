@@ -1,0 +1,36 @@
+using System.Windows.Forms;
+
+namespace RalviTia.Tray;
+
+internal sealed class AboutForm : AccessibleForm
+{
+    public AboutForm()
+    {
+        Text = "Sobre o RalviTia";
+        Width = 560; Height = 300;
+        StartPosition = FormStartPosition.CenterParent;
+        MinimizeBox = MaximizeBox = false;
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        var panel = new AccessibleTableLayoutPanel { Dock = DockStyle.Fill, Padding = new(16), ColumnCount = 1 };
+        panel.Controls.Add(AppAppearance.Header("RalviTia", "Versão " + typeof(AboutForm).Assembly.GetName().Version!.ToString(3)));
+        panel.Controls.Add(new AccessibleLabel
+        {
+            AutoSize = true, MaximumSize = new(510, 0),
+            Text = "Protege pastas com senha, com ou sem criptografia em cofre, e gerencia unidades virtuais VHD e VHDX. "
+                + "O serviço RalviTiaWinFsp apresenta as pastas protegidas pelo WinFsp; o painel conversa com ele e com a fala nativa e a ajuda guiada."
+        });
+        var ok = new Button { Text = "OK", AutoSize = true, DialogResult = DialogResult.OK };
+        panel.Controls.Add(ok);
+        Controls.Add(panel);
+        AcceptButton = ok;
+        CancelButton = ok;
+    }
+}
+
+internal static class CloudRiskWarning
+{
+    // Sim só por escolha explícita: o botão padrão é Não.
+    public static bool Confirm(IWin32Window owner, string message)
+        => AccessibleMessage.Show(owner, message, "Pasta possivelmente sincronizada com a nuvem",
+            MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+}

@@ -1,0 +1,57 @@
+using System.Windows.Forms;
+
+namespace RalviTia.Tray;
+
+/// <summary>Manual de uso: tópicos, pesquisa e os atalhos de teclado (F1).</summary>
+internal sealed class UserManualForm : AccessibleForm
+{
+    private readonly TextBox search = AccessibleTextBox("Pesquisar no manual", 100, "");
+    private readonly ListBox topics = new() { Dock = DockStyle.Fill, AccessibleName = "Tópicos do manual", IntegralHeight = false };
+    private readonly TextBox body = new()
+    {
+        Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical, AccessibleName = "Texto do tópico"
+    };
+
+    public UserManualForm()
+    {
+        Text = "Manual de uso - RalviTia";
+        Width = 900; Height = 640; MinimumSize = new(700, 480);
+        StartPosition = FormStartPosition.CenterParent;
+        var root = new AccessibleTableLayoutPanel { Dock = DockStyle.Fill, Padding = new(12), ColumnCount = 2, RowCount = 4 };
+        root.ColumnStyles.Add(new(SizeType.Percent, 35));
+        root.ColumnStyles.Add(new(SizeType.Percent, 65));
+        root.RowStyles.Add(new(SizeType.AutoSize));
+        root.RowStyles.Add(new(SizeType.AutoSize));
+        root.RowStyles.Add(new(SizeType.Percent, 100));
+        root.RowStyles.Add(new(SizeType.AutoSize));
+        var keys = new AccessibleLabel { AutoSize = true, MaximumSize = new(860, 0), Text = HelpHints.Keys };
+        root.Controls.Add(keys, 0, 0);
+        root.SetColumnSpan(keys, 2);
+        root.Controls.Add(new AccessibleLabel { AutoSize = true, Text = "Pesquisar:" }, 0, 1);
+        search.Dock = DockStyle.Top;
+        root.Controls.Add(search, 1, 1);
+        root.Controls.Add(topics, 0, 2);
+        root.Controls.Add(body, 1, 2);
+        var close = new Button { Text = "Fechar", AutoSize = true, DialogResult = DialogResult.Cancel };
+        root.Controls.Add(close, 1, 3);
+        Controls.Add(root);
+        CancelButton = close;
+        search.TextChanged += (_, _) => Fill();
+        topics.SelectedIndexChanged += (_, _) =>
+            body.Text = topics.SelectedItem is UserManualTopic topic ? topic.Body.Replace("\r\n", "\n").Replace("\n", "\r\n") : "";
+        Shown += (_, _) => topics.Focus();
+        Fill();
+    }
+
+    private void Fill()
+    {
+        var found = UserManualContent.Search(search.Text);
+        topics.BeginUpdate();
+        topics.Items.Clear();
+        foreach (var topic in found) topics.Items.Add(topic);
+        topics.EndUpdate();
+        if (topics.Items.Count > 0) topics.SelectedIndex = 0;
+        else body.Text = "Nenhum tópico encontrado. Tente outra palavra.";
+        Notify(found.Count == 1 ? "1 tópico." : found.Count + " tópicos.");
+    }
+}

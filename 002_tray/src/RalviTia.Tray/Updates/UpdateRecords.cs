@@ -1,0 +1,77 @@
+using System.Text.Json;
+
+namespace RalviTia.Updates;
+
+internal sealed record UpdateCandidate(Uri Source, Version Version, long Length, string? EntityTag, DateTimeOffset? Modified, UpdateRelease? Release)
+{
+    // Only the publisher's instructions can make an update mandatory.
+    public bool Mandatory => Release?.Mandatory == true;
+}
+
+internal sealed record UpdateProbe(UpdateCandidate? Candidate, int Responding, int Failed);
+
+internal sealed record DownloadedUpdate(string Path, Version Version, string Sha256);
+
+/// <summary>RalviTia-WinFsp-Atualizacao.json: versão, tamanho e SHA-256 do instalador, e se a versão é obrigatória.</summary>
+internal sealed record UpdateRelease(Version Version, long Length, string Sha256, bool Mandatory)
+{
+    public const int MaximumSize = 16 * 1024;
+
+    public static UpdateRelease Parse(byte[] json)
+    {
+        if (json.Length > MaximumSize) throw new InvalidDataException("O arquivo de atualização ultrapassa o tamanho permitido.");
+        try
+        {
+            using var document = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = 4 });
+            var root = document.RootElement;
+            string? Text(string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+            if (root.ValueKind != JsonValueKind.Object
+                || !Version.TryParse(Text("Version"), out var version) || version.Build < 0 || version.Revision > 0
+                || !root.TryGetProperty("Length", out var length) || !length.TryGetInt64(out var bytes) || bytes is < 1024 or > 512L * 1024 * 1024
+                || Text("Sha256") is not { Length: 64 } digest || !digest.All(Uri.IsHexDigit))
+                throw new InvalidDataException("As instruções de atualização estão incompletas ou inválidas.");
+            bool mandatory = root.TryGetProperty("Mandatory", out var flag) && flag.ValueKind == JsonValueKind.True;
+            if (root.TryGetProperty("Mandatory", out flag) && flag.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+                throw new InvalidDataException("As instruções de atualização estão incompletas ou inválidas.");
+            return new(new Version(version.Major, version.Minor, version.Build), bytes, digest.ToUpperInvariant(), mandatory);
+        }
+        catch (JsonException e) { throw new InvalidDataException("As instruções de atualização estão incompletas ou inválidas.", e); }
+    }
+}
+
+internal static class UpdateSchedule
+{
+    // Manual só procura quando pedido; as demais procuram ao iniciar quando o prazo venceu.
+    public static bool Due(UpdateFrequency frequency, DateTimeOffset? last, DateTimeOffset now, bool startup) => frequency switch
+    {
+        UpdateFrequency.Manual => false,
+        UpdateFrequency.OnStartup => startup,
+        _ => last is null || now - last.Value >= (frequency switch
+        {
+            UpdateFrequency.Daily => TimeSpan.FromDays(1),
+            UpdateFrequency.Weekly => TimeSpan.FromDays(7),
+            _ => TimeSpan.FromDays(30)
+        }) || last.Value > now
+    };
+}
+
+/// <summary>Apaga as pastas de download que sobraram de verificações anteriores.</summary>
+internal static class UpdateDownloadCache
+{
+    public static readonly TimeSpan Retention = TimeSpan.FromDays(2);
+
+    public static void Cleanup(string root, DateTime utcNow)
+    {
+        if (!Directory.Exists(root)) return;
+        foreach (var directory in new DirectoryInfo(root).EnumerateDirectories())
+        {
+            try
+            {
+                if ((directory.Attributes & FileAttributes.ReparsePoint) == 0 && Guid.TryParseExact(directory.Name, "N", out _)
+                    && utcNow - directory.LastWriteTimeUtc >= Retention)
+                    directory.Delete(true);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+        }
+    }
+}
