@@ -90,6 +90,15 @@ public sealed class StateTests : IDisposable
     }
 
     [Fact]
+    public void PanelIsLaunchedForStartupOrAPendingPasswordUnlessTheUserClosedIt()
+    {
+        Assert.True(TrayStartupPolicy.ShouldLaunch(true, false, false));
+        Assert.True(TrayStartupPolicy.ShouldLaunch(false, false, true));
+        Assert.False(TrayStartupPolicy.ShouldLaunch(false, false, false));
+        Assert.False(TrayStartupPolicy.ShouldLaunch(true, true, true));
+    }
+
+    [Fact]
     public void MountStatusConfirmsOnlyTheAcknowledgedPolicy()
     {
         string status = JsonSerializer.Serialize(new MountPolicyStatus("hash|nonce", ["b"]));
