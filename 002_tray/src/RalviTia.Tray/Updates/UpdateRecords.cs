@@ -30,10 +30,10 @@ internal sealed record UpdateRelease(Version Version, long Length, string Sha256
                 || !root.TryGetProperty("Length", out var length) || !length.TryGetInt64(out var bytes) || bytes is < 1024 or > 512L * 1024 * 1024
                 || Text("Sha256") is not { Length: 64 } digest || !digest.All(Uri.IsHexDigit))
                 throw new InvalidDataException("As instruções de atualização estão incompletas ou inválidas.");
-            bool mandatory = root.TryGetProperty("Mandatory", out var flag) && flag.ValueKind == JsonValueKind.True;
-            if (root.TryGetProperty("Mandatory", out flag) && flag.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            bool present = root.TryGetProperty("Mandatory", out var flag);
+            if (present && flag.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
                 throw new InvalidDataException("As instruções de atualização estão incompletas ou inválidas.");
-            return new(new Version(version.Major, version.Minor, version.Build), bytes, digest.ToUpperInvariant(), mandatory);
+            return new(new Version(version.Major, version.Minor, version.Build), bytes, digest.ToUpperInvariant(), present && flag.GetBoolean());
         }
         catch (JsonException e) { throw new InvalidDataException("As instruções de atualização estão incompletas ou inválidas.", e); }
     }
