@@ -79,6 +79,15 @@ public sealed class MountTests : IDisposable
     }
 
     [Fact]
+    public void ConcurrentRequestsOnOneHandleKeepTheirOffsets()
+    {
+        Assert.Equal(0, fs.Create("\\n.txt", 0, 0x120116, 0, null!, 0, out _, out var file, out _, out _));
+        Parallel.For(0, 100000, i => Write(file, $"{i:D7};", (ulong)i * 8));
+        Parallel.For(0, 100000, i => Assert.Equal($"{i:D7};", Read(file, (ulong)i * 8, 8)));
+        fs.Close(null!, file);
+    }
+
+    [Fact]
     public void RenameAndDeleteFollowTheRequest()
     {
         Directory.CreateDirectory(Path.Combine(root, "d"));

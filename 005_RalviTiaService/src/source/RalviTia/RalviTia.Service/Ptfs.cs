@@ -41,6 +41,20 @@ internal abstract class Ptfs : FileSystemBase
 
     public abstract string ConcatPath(string FileName);
 
+    public override int Init(object Host)
+    {
+        var host = (FileSystemHost)Host;
+        host.SectorSize = 4096;
+        host.SectorsPerAllocationUnit = 1;
+        host.MaxComponentLength = 255;
+        host.CasePreservedNames = true;
+        host.UnicodeOnDisk = true;
+        host.NamedStreams = true;
+        host.PostCleanupWhenModifiedOnly = true;
+        host.FlushAndPurgeOnCleanup = true;
+        return STATUS_SUCCESS;
+    }
+
     public override int ExceptionHandler(Exception ex) => ex switch
     {
         UnauthorizedAccessException => unchecked((int)0xC0000022),
@@ -125,8 +139,7 @@ internal abstract class Ptfs : FileSystemBase
         BytesTransferred = 0;
         if (Offset >= (ulong)stream.Length) return StatusEndOfFile;
         var bytes = new byte[Length];
-        stream.Position = (long)Offset;
-        int read = stream.Read(bytes, 0, bytes.Length);
+        int read = RandomAccess.Read(stream.SafeFileHandle, bytes, (long)Offset);
         Marshal.Copy(bytes, 0, Buffer, read);
         BytesTransferred = (uint)read;
         return STATUS_SUCCESS;
@@ -141,8 +154,7 @@ internal abstract class Ptfs : FileSystemBase
         long length = ConstrainedIo ? Math.Clamp(stream.Length - offset, 0, Length) : Length;
         var bytes = new byte[length];
         Marshal.Copy(Buffer, bytes, 0, bytes.Length);
-        stream.Position = offset;
-        stream.Write(bytes, 0, bytes.Length);
+        RandomAccess.Write(stream.SafeFileHandle, bytes, offset);
         BytesTransferred = (uint)bytes.Length;
         FileInfo = desc.Info();
         return STATUS_SUCCESS;
