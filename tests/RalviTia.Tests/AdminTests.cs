@@ -18,7 +18,7 @@ public sealed class AdminTests : IDisposable
     {
         foreach (var args in new[] { [], ["formatar"], ["relock-silent"], ["unprotect", "C:\\Dados", "RalviTia.Secret.x", "--space-mode=meio"],
                      new[] { "upgrade-prepare", "C:\\Programa", "pid" } })
-            Assert.Equal(2, AdminProgram.Run(args));
+            Assert.Equal(87, AdminProgram.Main(args));
         Assert.Equal(true, AdminProgram.SpaceMode("--space-mode=economy"));
         Assert.Equal(false, AdminProgram.SpaceMode("--space-mode=full"));
         Assert.Null(AdminProgram.SpaceMode("--space-mode=Economy"));

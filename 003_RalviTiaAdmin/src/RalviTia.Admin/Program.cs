@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
 using RalviTia.Crypto;
@@ -6,7 +7,8 @@ using RalviTia.Crypto;
 namespace RalviTia.Admin;
 
 // RalviTia.Admin.exe: the administrative steps the panel, the service and the
-// installer start. Failures go to admin.log and end with a non-zero code.
+// installer start. Failures go to admin.log and end with 1, a wrong password
+// or recovery key with 2, and the usage with 87.
 internal static class Program
 {
     internal const string Usage = """
@@ -28,7 +30,7 @@ internal static class Program
             Console.Error.WriteLine(e.Message);
             try { File.AppendAllText(Path.Combine(StateStore.DataDirectory, "admin.log"), $"{DateTimeOffset.Now:O} {args.FirstOrDefault()}: {e}\n"); }
             catch (Exception) { }
-            return 1;
+            return e is AuthenticationException ? 2 : 1;
         }
     }
 
@@ -50,14 +52,19 @@ internal static class Program
                 RepairStartup(new WindowsStartupService(AppContext.BaseDirectory, WindowsSessionStartup.CurrentSession));
                 return 0;
             case "upgrade-prepare" or "upgrade-complete" or "upgrade-abort" when args.Length == 3 && int.TryParse(args[2], out int installer):
-                var host = new WindowsUpgradeHost(args[1], installer);
-                if (args[0] == "upgrade-prepare") UpgradeCoordinator.Prepare(host);
-                else if (args[0] == "upgrade-complete") UpgradeCoordinator.Complete(host);
-                else if (!UpgradeCoordinator.Abort(host)) throw new IOException("A atualização pendente pertence a outra instalação ou os executáveis anteriores mudaram. Nada foi desfeito.");
+                UpgradeErrorMessage.Clear(AppContext.BaseDirectory);
+                try
+                {
+                    var host = new WindowsUpgradeHost(args[1], installer);
+                    if (args[0] == "upgrade-prepare") UpgradeCoordinator.Prepare(host);
+                    else if (args[0] == "upgrade-complete") UpgradeCoordinator.Complete(host);
+                    else if (!UpgradeCoordinator.Abort(host)) throw new IOException("A atualização pendente pertence a outra instalação ou os executáveis anteriores mudaram. Nada foi desfeito.");
+                }
+                catch (Exception e) { UpgradeErrorMessage.Write(AppContext.BaseDirectory, e.Message); throw; }
                 return 0;
             default:
                 Console.Error.WriteLine(Usage);
-                return 2;
+                return 87;
         }
     }
 
@@ -120,14 +127,14 @@ internal static class Program
         if (!folder.IsEncrypted)
         {
             if (!SecretStore.VerifyFolder(folder.Id, password) && !SecretStore.VerifyMaster(password))
-                throw new UnauthorizedAccessException("Senha incorreta.");
+                throw new AuthenticationException("Senha incorreta.");
             FolderProtection.Unprotect(folder.Path);
             return;
         }
         EncryptedProtection.VerifyVault(folder);
         byte[] key;
         try { key = VaultHeader.Load(folder.StoragePath).Unlock(password); }
-        catch (CryptographicException) { throw new UnauthorizedAccessException("Senha ou chave de recuperação incorreta."); }
+        catch (CryptographicException) { throw new AuthenticationException("Senha ou chave de recuperação incorreta."); }
         try
         {
             EncryptedProtection.Update(folder.Id, x => x.ReleaseRestoredData = economizeSpace);

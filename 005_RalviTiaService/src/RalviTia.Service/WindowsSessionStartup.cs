@@ -1,9 +1,11 @@
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 
 namespace RalviTia;
 
 // A panel closed with the master password stays closed in its Windows session
-// until the user opens it again or repairs the automatic start.
+// until the user opens it again or repairs the automatic start, or that logon ends.
 internal static class WindowsSessionStartup
 {
     private static string DataDirectory => Path.Combine(
@@ -16,9 +18,21 @@ internal static class WindowsSessionStartup
 
     private static string SuppressionFile(int session) => Path.Combine(DataDirectory, $"tray-suppressed-{session}.flag");
 
-    public static bool IsSuppressed(int session) => File.Exists(SuppressionFile(session));
+    [DllImport("wtsapi32.dll", SetLastError = true)] private static extern bool WTSQuerySessionInformationW(IntPtr server, int session, int infoClass, out IntPtr buffer, out int bytes);
+    [DllImport("wtsapi32.dll")] private static extern void WTSFreeMemory(IntPtr memory);
 
-    public static void Suppress(int session) => File.WriteAllText(SuppressionFile(session), DateTimeOffset.UtcNow.ToString("O"));
+    // When the session's user logged on (WTSSessionInfo, WTSINFOW.LogonTime): the flag names that logon.
+    private static string Logon(int session)
+    {
+        if (!WTSQuerySessionInformationW(IntPtr.Zero, session, 24, out var info, out _)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        try { return Marshal.ReadInt64(info, 200).ToString(); }
+        finally { WTSFreeMemory(info); }
+    }
+
+    public static bool IsSuppressed(int session)
+        => File.Exists(SuppressionFile(session)) && File.ReadAllText(SuppressionFile(session)) == Logon(session);
+
+    public static void Suppress(int session) => File.WriteAllText(SuppressionFile(session), Logon(session));
 
     public static void Resume(int session) => File.Delete(SuppressionFile(session));
 }

@@ -13,11 +13,13 @@ using RalviTia.Service.VirtualDrives;
 
 namespace RalviTia.Service;
 
-// Server of the control pipe RalviTiaWinFsp.Control.v1. Clients are answered in
-// turn, one request each; the caller's session and account belong to the
-// request being answered, and so does the vault key its password opened.
+// Server of the control pipe RalviTiaWinFsp.Control.v1. Clients are answered at
+// once, one request each, each by an instance of its own: the caller's session and
+// account belong to the request being answered, and so does the vault key its
+// password opened.
 internal sealed class ServiceControl : IControlOperations
 {
+    private readonly AuthorizationBroker broker;
     private readonly Action<string> log;
     private readonly VaultKeyRing keys;
     private readonly BackgroundJobManager jobs;
@@ -37,6 +39,7 @@ internal sealed class ServiceControl : IControlOperations
     public ServiceControl(AuthorizationBroker broker, Action<string> log, VaultKeyRing keys, BackgroundJobManager jobs,
         VirtualDiskService virtualDisks, FolderRemovalCoordinator removals)
     {
+        this.broker = broker;
         this.log = log;
         this.keys = keys;
         this.jobs = jobs;
@@ -57,13 +60,29 @@ internal sealed class ServiceControl : IControlOperations
             PipeAccessRights.FullControl, AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
             PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize, AccessControlType.Allow));
+        var serving = new List<Task>();
         while (!token.IsCancellationRequested)
         {
             try
             {
-                using var pipe = NamedPipeServerStreamAcl.Create("RalviTiaWinFsp.Control.v1", PipeDirection.InOut, 1,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 64 * 1024, 64 * 1024, security);
-                await pipe.WaitForConnectionAsync(token);
+                var pipe = NamedPipeServerStreamAcl.Create("RalviTiaWinFsp.Control.v1", PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 64 * 1024, 64 * 1024, security);
+                try { await pipe.WaitForConnectionAsync(token); }
+                catch { pipe.Dispose(); throw; }
+                serving.RemoveAll(x => x.IsCompleted);
+                serving.Add(Task.Run(() => new ServiceControl(broker, log, keys, jobs, virtualDisks, removals).ServeAsync(pipe, token)));
+            }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
+            catch (Exception e) { log("Canal de controle: " + e.Message); }
+        }
+        await Task.WhenAll(serving);
+    }
+
+    private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken token)
+    {
+        using (pipe)
+            try
+            {
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
                 deadline.CancelAfter(TimeSpan.FromSeconds(15));
                 var request = await ControlProtocol.ReadAsync<ControlRequest>(pipe, deadline.Token);
@@ -73,9 +92,8 @@ internal sealed class ServiceControl : IControlOperations
                 var response = await AnswerAsync(request, session, AccountOf(pid));
                 await ControlProtocol.WriteAsync(pipe, response, token);
             }
-            catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { }
             catch (Exception e) { log("Canal de controle: " + e.Message); }
-        }
     }
 
     private static string AccountOf(uint pid)
@@ -178,6 +196,7 @@ internal sealed class ServiceControl : IControlOperations
             FolderProtection.Unprotect(folder.Path);
             return;
         }
+        if (jobs.IsRunning(folder.Id)) throw new IOException("Esta pasta já está sendo processada.");
         keys.Remove(folder.Id);
         EncryptedProtection.Update(folder.Id, x =>
         {
