@@ -98,6 +98,9 @@ public sealed class UpgradeTests : IDisposable
                 id, request = envelope["Id"], envelope["Request"]
                 if request["Action"] == "hang": continue
                 if request["Action"] == "foreign": id = "0" * 32
+                if request["Action"] == "falha":
+                    print("PPVHD:" + json.dumps({"Id": id, "Result": {"Ok": False, "Error": "O componente de armazenamento falhou."}}), flush=True)
+                    continue
                 print("saída comum", flush=True)
                 print("PPVHD:" + json.dumps({"Id": id, "Stage": "Etapa " + request["Action"]}), flush=True)
                 print("PPVHD:" + json.dumps({"Id": id, "Result": {"Ok": True, "Value": request.get("Value"), "Script": script}}), flush=True)
@@ -110,6 +113,7 @@ public sealed class UpgradeTests : IDisposable
         Assert.Equal(["Etapa eco"], stages);
         await process.Run(new { Action = "eco" }, default);
         Assert.Equal(1, process.Starts);
+        Assert.Equal("O componente de armazenamento falhou.", (await Assert.ThrowsAsync<IOException>(() => process.Run(new { Action = "falha" }, default))).Message);
 
         await Assert.ThrowsAsync<IOException>(() => process.Run(new { Action = "foreign" }, default));
         await using var hanging = new StorageProcess("corpo", stub, TimeSpan.FromSeconds(1));

@@ -8,7 +8,7 @@ function Reply($result) { $result.Ok = $true; Send @{ Id = [string]$Request.Stor
 
 function Encryptable([string]$volume) {
     $path = $volume.TrimEnd('\')
-    Get-CimInstance -Namespace 'root\CIMV2\Security\MicrosoftVolumeEncryption' -ClassName Win32_EncryptableVolume |
+    Get-CimInstance -Namespace 'root\CIMV2\Security\MicrosoftVolumeEncryption' -ClassName Win32_EncryptableVolume -ErrorAction SilentlyContinue |
         Where-Object { $_.DeviceID.TrimEnd('\') -eq $path } | Select-Object -First 1
 }
 
@@ -30,7 +30,7 @@ function Volumes {
     $known = @{}
     foreach ($item in @($Request.KnownPartitions)) { if ($null -ne $item) { $known[[int]$item.Partition] = [string]$item.Protection } }
     $result = @()
-    foreach ($partition in @(Get-Partition -DiskNumber ([int]$Request.Disk) | Where-Object { $_.Type -notin @('Reserved', 'System', 'Recovery') })) {
+    foreach ($partition in @(Get-Partition -DiskNumber ([int]$Request.Disk) -ErrorAction SilentlyContinue | Where-Object { $_.Type -notin @('Reserved', 'System', 'Recovery') })) {
         $path = @($partition.AccessPaths | Where-Object { $_ -like '\\?\Volume{*}\' }) | Select-Object -First 1
         if (-not $path) { continue }
         $volume = Get-Volume -Partition $partition -ErrorAction SilentlyContinue
@@ -42,9 +42,9 @@ function Volumes {
         }
         if ($Request.ScanProtection -or $Request.ForceProtection -or $known[$entry.Partition] -eq 'bitlocker') {
             $state = BitLockerState $path
-            if ($state.Protected) { $entry.Protection = 'bitlocker' }
+            if ($state.Protected -or (-not $state.Known -and $known[$entry.Partition] -eq 'bitlocker')) { $entry.Protection = 'bitlocker' }
             $entry.Locked = $state.Locked
-            $entry.LockStateKnown = $state.Known -or -not $state.Protected
+            $entry.LockStateKnown = $state.Known
             if ($entry.Locked) { $entry.FileSystem = 'Unknown' }
         }
         $result += $entry
@@ -71,9 +71,13 @@ switch ([string]$Request.Action) {
             Stage 'Inicializando o disco virtual'
             Initialize-Disk -Number $disk.Number -PartitionStyle GPT | Out-Null
         }
-        if (@(Get-Partition -DiskNumber $disk.Number -ErrorAction SilentlyContinue | Where-Object { $_.Type -eq 'Basic' }).Count -eq 0) {
+        $partition = @(Get-Partition -DiskNumber $disk.Number -ErrorAction SilentlyContinue | Where-Object { $_.Type -eq 'Basic' }) | Select-Object -First 1
+        if ($null -eq $partition) {
             Stage 'Criando a partição de dados'
             $partition = New-Partition -DiskNumber $disk.Number -UseMaximumSize
+        }
+        $path = @($partition.AccessPaths | Where-Object { $_ -like '\\?\Volume{*}\' }) | Select-Object -First 1
+        if (-not (Get-Volume -Partition $partition -ErrorAction SilentlyContinue).FileSystem -and -not (BitLockerState ([string]$path)).Protected) {
             Stage ('Formatando em ' + [string]$Request.FileSystem)
             Format-Volume -Partition $partition -FileSystem ([string]$Request.FileSystem) -NewFileSystemLabel ([string]$Request.VolumeLabel) -Confirm:$false | Out-Null
         }
@@ -100,6 +104,11 @@ switch ([string]$Request.Action) {
         $volume = [string]$Request.VolumePath
         $method = switch ([int]$Request.EncryptionMethod) { 7 { 'XtsAes256' } 4 { 'Aes256' } default { throw 'Método inválido' } }
         $state = BitLockerState $volume
+        if ($state.Locked) {
+            Stage 'Desbloqueando o BitLocker'
+            Unlock $volume ([string]$Request.Password)
+            $state = BitLockerState $volume
+        }
         if (-not $state.Protected) {
             Stage 'Ativando BitLocker com senha'
             Enable-BitLocker -MountPoint $volume -EncryptionMethod $method -UsedSpaceOnly:([bool]$Request.NewVolume) -PasswordProtector -Password (SecureText ([string]$Request.Password)) | Out-Null

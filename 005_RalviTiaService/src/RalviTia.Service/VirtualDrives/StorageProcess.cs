@@ -168,6 +168,9 @@ try {
                 || !result.TryGetProperty("Ok", out var ok)
                 || ok.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
                 throw new IOException("O Windows retornou uma resposta de armazenamento inválida.");
+            if (ok.ValueKind == JsonValueKind.False)
+                throw new IOException(result.TryGetProperty("Error", out var error) && error.ValueKind == JsonValueKind.String
+                    ? error.GetString() : "O componente de armazenamento falhou. Confira o estado da unidade antes de repetir a operação.");
             return result.Clone();
         }
     }
