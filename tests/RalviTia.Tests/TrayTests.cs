@@ -70,9 +70,9 @@ namespace RalviTia.Tests
             defaults.Save(file);
             var loaded = UserInterfacePreferences.Load(file);
             Assert.Equal((false, UpdateFrequency.Weekly, "Ctrl+Shift+F2"), (loaded.ShowUnprotectConfirmation, loaded.UpdateFrequency, loaded.TrayHotkey.ToString()));
-            File.WriteAllText(file, "{\"TrayHotkey\":{\"Modifiers\":4,\"Key\":65},\"StartWithWindows\":false}");
+            File.WriteAllText(file, "{\"TrayHotkey\":{\"Modifiers\":8,\"Key\":65},\"StartWithWindows\":false}");
             loaded = UserInterfacePreferences.Load(file);
-            Assert.Equal(("Ctrl+Alt+R", false), (loaded.TrayHotkey.ToString(), loaded.StartWithWindows));
+            Assert.Equal(("Alt+Shift+Windows+P", false), (loaded.TrayHotkey.ToString(), loaded.StartWithWindows));
             File.WriteAllText(file, "[");
             Assert.True(UserInterfacePreferences.Load(file).StartWithWindows);
         }

@@ -24,8 +24,18 @@ internal sealed partial class MainForm
         ShowHelp();
     }
 
-    // Um balão, o aviso acessível e a fala nativa anunciam cada mudança de estado das
-    // operações desta conta; a primeira leitura só registra os estados já existentes.
+    private static string JobTitle(BackgroundJobStatus job) => job.State switch
+    {
+        "Completed" => "Operação concluída",
+        "Failed" => "Operação interrompida",
+        "Paused" or "NeedsPassword" => "Operação pausada",
+        "Warning" => "Atenção",
+        _ => "Operação em andamento"
+    };
+
+    // Um balão, o aviso acessível e a fala nativa anunciam cada operação nova e cada mudança
+    // de estado das operações desta conta; a primeira leitura só registra os estados já
+    // existentes. O texto do ícone informa a operação em andamento e sua porcentagem.
     private void RefreshJobsTray()
     {
         List<BackgroundJobStatus> jobs;
@@ -40,15 +50,8 @@ internal sealed partial class MainForm
         {
             bool known = jobStates.TryGetValue(job.Id, out var previous);
             jobStates[job.Id] = job.State;
-            if (!jobsPrimed || (known && previous == job.State) || (!known && !job.Active)) continue;
-            var title = job.State switch
-            {
-                "Completed" => "Operação concluída",
-                "Failed" => "Operação interrompida",
-                "Paused" or "NeedsPassword" => "Operação pausada",
-                "Warning" => "Atenção",
-                _ => "Operação em andamento"
-            };
+            if (!jobsPrimed || (known && previous == job.State)) continue;
+            var title = JobTitle(job);
             var message = job.Path + ": " + job.Stage + (job.Error.Length > 0 ? ". " + job.Error : "");
             trayIcon.ShowBalloonTip(6000, title, message,
                 job.State is "Failed" or "Warning" ? WForms.ToolTipIcon.Warning : WForms.ToolTipIcon.Info);
@@ -56,6 +59,8 @@ internal sealed partial class MainForm
             NativeSpeech.Speak(title + ". " + message, true);
         }
         foreach (var gone in jobStates.Keys.Except(jobs.Select(job => job.Id)).ToArray()) jobStates.Remove(gone);
+        var running = jobs.FirstOrDefault(job => job.Active);
+        trayIcon.Text = running is null ? "RalviTia" : $"RalviTia - {JobTitle(running)}: {running.Percent}%";
         jobsPrimed = true;
     }
 }

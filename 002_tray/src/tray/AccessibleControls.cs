@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace RalviTia;
 
 /// <summary>
-/// Base das janelas do painel: Esc fecha ou cancela, e Notify entrega uma mensagem
+/// Base das janelas do painel: Esc fecha ou cancela, F3 lê a janela pela fala nativa, e Notify entrega uma mensagem
 /// aos leitores de tela (as mensagens da fala nativa chegam por aqui).
 /// </summary>
 internal class AccessibleForm : Form
@@ -44,6 +44,11 @@ internal class AccessibleForm : Form
         if (keyData == Keys.Escape && !(ActiveControl is ComboBox { DroppedDown: true }))
         {
             HandleEscape();
+            return true;
+        }
+        if (keyData == Keys.F3)
+        {
+            NativeSpeech.Controller?.ReadWindow();
             return true;
         }
         return base.ProcessCmdKey(ref msg, keyData);

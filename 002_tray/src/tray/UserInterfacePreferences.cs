@@ -57,12 +57,12 @@ internal sealed class UserInterfacePreferences
 /// <summary>Atalho global do painel: modificadores de RegisterHotKey (Alt 1, Ctrl 2, Shift 4, Windows 8) e tecla virtual.</summary>
 internal sealed class TrayHotkeySettings
 {
-    public static TrayHotkeySettings Default => new() { Modifiers = 0x3, Key = 0x52 };
+    public static TrayHotkeySettings Default => new() { Modifiers = 0xD, Key = 0x50 };
     public uint Modifiers { get; init; }
     public uint Key { get; init; }
 
-    // Ctrl ou Alt (ou Windows) é obrigatório, e a tecla é uma letra, um dígito ou F1 a F12.
-    public bool Valid => (Modifiers & ~0xFu) == 0 && (Modifiers & 0xBu) != 0
+    // Ctrl ou Alt é obrigatório, e a tecla é uma letra, um dígito ou F1 a F12.
+    public bool Valid => (Modifiers & ~0xFu) == 0 && (Modifiers & 0x3u) != 0
         && (Key is >= 0x30 and <= 0x39 or >= 0x41 and <= 0x5A or >= 0x70 and <= 0x7B);
 
     public override string ToString()

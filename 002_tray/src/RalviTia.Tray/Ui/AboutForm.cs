@@ -29,8 +29,26 @@ internal sealed class AboutForm : AccessibleForm
 
 internal static class CloudRiskWarning
 {
-    // Sim só por escolha explícita: o botão padrão é Não.
+    // Sim só por escolha explícita: o botão padrão é Não, e Escape ou fechar a janela também respondem Não.
     public static bool Confirm(IWin32Window owner, string message)
-        => AccessibleMessage.Show(owner, message, "Pasta possivelmente sincronizada com a nuvem",
-            MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+    {
+        const string caption = "Pasta possivelmente sincronizada com a nuvem";
+        using var form = new AccessibleForm
+        {
+            Text = caption, Width = 560, Height = 300, StartPosition = FormStartPosition.CenterParent,
+            MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog
+        };
+        var panel = new AccessibleTableLayoutPanel { Dock = DockStyle.Fill, Padding = new(16), ColumnCount = 1 };
+        panel.Controls.Add(new AccessibleLabel { AutoSize = true, MaximumSize = new(510, 0), Text = message });
+        var buttons = new AccessibleFlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
+        var no = new Button { Text = "Não", AutoSize = true, DialogResult = DialogResult.No };
+        buttons.Controls.Add(no);
+        buttons.Controls.Add(new Button { Text = "Sim", AutoSize = true, DialogResult = DialogResult.Yes });
+        panel.Controls.Add(buttons);
+        form.Controls.Add(panel);
+        form.AcceptButton = form.CancelButton = no;
+        form.Shown += (_, _) => no.Focus();
+        NativeSpeech.Speak(caption + ". " + message);
+        return form.ShowDialog(owner) == DialogResult.Yes;
+    }
 }

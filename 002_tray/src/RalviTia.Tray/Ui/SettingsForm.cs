@@ -34,6 +34,7 @@ internal sealed class SettingsForm : AccessibleForm
     private readonly Button install = new() { Text = "Instalar atualização", AutoSize = true, Enabled = false };
     private readonly WindowsCheckBox control = new() { Text = "Ctrl" }, alt = new() { Text = "Alt" }, shift = new() { Text = "Shift" }, windows = new() { Text = "Windows" };
     private readonly ComboBox key = new() { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "Tecla do atalho da bandeja" };
+    private readonly Button defaultHotkey = new() { Text = "Restaurar atalho padrão", AutoSize = true };
     private readonly WindowsCheckBox startWithWindows = new() { Text = "Abrir o painel junto com o Windows" };
     private readonly TextBox startupStatus = new() { Multiline = true, ReadOnly = true, Height = 130, ScrollBars = ScrollBars.Vertical, AccessibleName = "Estado do início automático" };
     private readonly Button verify = new() { Text = "Verificar auto-início", AutoSize = true };
@@ -56,8 +57,8 @@ internal sealed class SettingsForm : AccessibleForm
         tabs.TabPages.Add(Page("Mensagens", new AccessibleLabel { AutoSize = true, Text = "Confirmações dispensadas com \"Não exibir novamente\" voltam a aparecer quando marcadas." },
             protectConfirmation, unprotectConfirmation));
         tabs.TabPages.Add(Page("Atualizações", Row("Procurar atualizações:", frequency), Buttons(checkNow, install), updateStatus));
-        tabs.TabPages.Add(Page("Atalhos", new AccessibleLabel { AutoSize = true, Text = "Atalho que mostra ou oculta o painel (Ctrl, Alt ou Windows e uma tecla):" },
-            Buttons(control, alt, shift, windows), Row("Tecla:", key)));
+        tabs.TabPages.Add(Page("Atalhos", new AccessibleLabel { AutoSize = true, Text = "Atalho que mostra ou oculta o painel (inclua Alt ou Ctrl e uma tecla):" },
+            Buttons(control, alt, shift, windows), Row("Tecla:", key), defaultHotkey));
         tabs.TabPages.Add(Page("Início", startWithWindows, Buttons(verify, repair), startupStatus));
         var buttons = new AccessibleFlowLayoutPanel { AutoSize = true, Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Padding = new(8) };
         var cancel = new Button { Text = "Cancelar", AutoSize = true, DialogResult = DialogResult.Cancel };
@@ -73,6 +74,7 @@ internal sealed class SettingsForm : AccessibleForm
         install.Click += async (_, _) => await InstallUpdateAsync();
         verify.Click += async (_, _) => await AutoStartAsync(repairing: false);
         repair.Click += async (_, _) => await AutoStartAsync(repairing: true);
+        defaultHotkey.Click += (_, _) => ShowHotkey(TrayHotkeySettings.Default);
     }
 
     public bool IsBusyForMaintenance() => busy;
@@ -126,12 +128,16 @@ internal sealed class SettingsForm : AccessibleForm
         updateStatus.Text = (preferences.LastUpdateCheck is { } last ? "Última procura: " + last.ToLocalTime().ToString("g") + "." : "Nenhuma procura registrada.")
             + (updates.Pending is { } pending ? $" Versão {pending.Version.ToString(3)} disponível." : "");
         install.Enabled = updates.Pending is not null;
-        var hotkey = preferences.TrayHotkey;
-        (control.Checked, alt.Checked, shift.Checked, windows.Checked) = ((hotkey.Modifiers & 2) != 0, (hotkey.Modifiers & 1) != 0, (hotkey.Modifiers & 4) != 0, (hotkey.Modifiers & 8) != 0);
         foreach (var item in HotkeyKeys) key.Items.Add(item);
-        key.SelectedItem = HotkeyKeys.FirstOrDefault(k => (uint)k == hotkey.Key);
+        ShowHotkey(preferences.TrayHotkey);
         startWithWindows.Checked = preferences.StartWithWindows;
         startupStatus.Text = "Use Verificar auto-início para conferir o serviço e a abertura do painel.";
+    }
+
+    private void ShowHotkey(TrayHotkeySettings hotkey)
+    {
+        (control.Checked, alt.Checked, shift.Checked, windows.Checked) = ((hotkey.Modifiers & 2) != 0, (hotkey.Modifiers & 1) != 0, (hotkey.Modifiers & 4) != 0, (hotkey.Modifiers & 8) != 0);
+        key.SelectedItem = HotkeyKeys.FirstOrDefault(k => (uint)k == hotkey.Key);
     }
 
     private TrayHotkeySettings SelectedHotkey() => new()
@@ -146,7 +152,7 @@ internal sealed class SettingsForm : AccessibleForm
         var hotkey = SelectedHotkey();
         if (!hotkey.Valid)
         {
-            AccessibleMessage.Show(this, "Escolha Ctrl, Alt ou Windows e uma tecla para o atalho da bandeja.", Text);
+            AccessibleMessage.Show(this, "Inclua Alt ou Ctrl e escolha uma letra, número ou tecla de F1 a F12 para o atalho da bandeja.", Text);
             return;
         }
         busy = true;

@@ -8,21 +8,23 @@ internal sealed class SpaceEstimateForm : AccessibleForm
 {
     private readonly WindowsCheckBox economy = new()
     {
-        Text = "Economizar espaço: liberar cada original depois de conferir sua cópia criptografada"
+        Text = "Economizar espaço: liberar cada original depois de conferir sua cópia criptografada", Checked = true
     };
     private readonly TextBox report = new()
     {
         Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical, AccessibleName = "Estimativa de espaço"
     };
     private readonly Button proceed = new() { Text = "Continuar", AutoSize = true, DialogResult = DialogResult.OK, Enabled = false };
+    private readonly Button refresh = new() { Text = "Atualizar espaço livre", AutoSize = true, Enabled = false };
     private readonly CancellationTokenSource lifetime = new();
+    private TransferSource? source;
     private TransferSpaceEstimate? full, economical;
 
     public bool EconomizeSpace => economy.Checked;
 
     public SpaceEstimateForm(string path)
     {
-        Text = "Espaço para criptografar - RalviTia";
+        Text = "Espaço para proteger a pasta";
         Width = 740; Height = 380;
         StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = MaximizeBox = false;
@@ -37,38 +39,41 @@ internal sealed class SpaceEstimateForm : AccessibleForm
         var cancel = new Button { Text = "Cancelar", AutoSize = true, DialogResult = DialogResult.Cancel };
         buttons.Controls.Add(cancel);
         buttons.Controls.Add(proceed);
+        buttons.Controls.Add(refresh);
         panel.Controls.Add(buttons);
         Controls.Add(panel);
         AcceptButton = proceed;
         CancelButton = cancel;
         economy.CheckedChanged += (_, _) => Describe();
         Shown += async (_, _) => await EstimateAsync(path);
+        refresh.Click += async (_, _) => await EstimateAsync(path);
         FormClosed += (_, _) => lifetime.Cancel();
     }
 
+    // A primeira consulta percorre a pasta; Atualizar espaço livre consulta de novo só o disco.
     private async Task EstimateAsync(string path)
     {
+        refresh.Enabled = proceed.Enabled = false;
         try
         {
             var token = lifetime.Token;
             (full, economical) = await Task.Run(() =>
             {
-                var source = TransferSpace.Scan(path, null, token);
+                source ??= TransferSpace.Scan(path, null, token);
                 long available = TransferSpace.Available(path);
                 return (TransferSpace.ForImport(source, available, false), TransferSpace.ForImport(source, available, true));
             }, token);
             if (IsDisposed) return;
-            economy.Checked = !full.Fits && economical.Fits;
             Describe();
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
             if (IsDisposed) return;
-            report.Text = "Não foi possível calcular o espaço: " + ex.Message + "\r\nO serviço confere o espaço novamente antes de mover os arquivos.";
-            proceed.Enabled = true;
+            report.Text = "Não foi possível calcular o espaço: " + ex.Message + "\r\nUse Atualizar espaço livre para consultar novamente.";
             Notify(report.Text);
         }
+        finally { if (!IsDisposed) refresh.Enabled = true; }
     }
 
     private void Describe()

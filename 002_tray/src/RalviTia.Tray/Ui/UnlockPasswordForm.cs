@@ -27,7 +27,7 @@ internal sealed class UnlockPasswordForm : AccessibleForm
     {
         this.expiresAt = expiresAt;
         this.submit = submit;
-        Text = "Desbloquear pasta - RalviTia";
+        Text = "Pedido de senha - RalviTia";
         Width = 620; Height = 330;
         StartPosition = FormStartPosition.CenterScreen;
         MinimizeBox = MaximizeBox = false;

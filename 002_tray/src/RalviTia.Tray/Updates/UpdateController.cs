@@ -16,7 +16,7 @@ internal sealed class UpdateController : IDisposable
     private readonly Version installed = Version.Parse(typeof(UpdateController).Assembly.GetName().Version!.ToString(3));
     private UpdateCandidate? pending;
     private Version? offered, announced;
-    private bool checking;
+    private bool checking, disposed;
 
     public UpdateController(Func<bool> canCheck, Func<bool> canInstallAutomatically)
         : this(canCheck, canInstallAutomatically, new InstallerUpdateSource(), new WindowsUpdateInstallationHost()) { }
@@ -107,6 +107,8 @@ internal sealed class UpdateController : IDisposable
 
     public void Dispose()
     {
+        if (disposed) return;
+        disposed = true;
         lifetime.Cancel();
         lifetime.Dispose();
         source.Dispose();
