@@ -91,7 +91,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void ChecksAreDueByFrequency()
+    public void ChecksAreDueByFrequencyRetryAndMandatorySpacing()
     {
         var now = DateTimeOffset.UtcNow;
         Assert.False(UpdateSchedule.Due(UpdateFrequency.Manual, null, now, true));
@@ -101,8 +101,19 @@ public sealed class UpdateTests : IDisposable
         Assert.False(UpdateSchedule.Due(UpdateFrequency.Daily, now.AddHours(-23), now, false));
         Assert.True(UpdateSchedule.Due(UpdateFrequency.Daily, now.AddHours(-24), now, false));
         Assert.False(UpdateSchedule.Due(UpdateFrequency.Weekly, now.AddDays(-6), now, true));
-        Assert.True(UpdateSchedule.Due(UpdateFrequency.Monthly, now.AddDays(-30), now, false));
         Assert.True(UpdateSchedule.Due(UpdateFrequency.Monthly, now.AddDays(1), now, false));
+        var january31 = new DateTimeOffset(2026, 1, 31, 12, 0, 0, TimeSpan.Zero);
+        Assert.False(UpdateSchedule.Due(UpdateFrequency.Monthly, january31, january31.AddDays(27), false));
+        Assert.True(UpdateSchedule.Due(UpdateFrequency.Monthly, january31, january31.AddDays(28), false));
+        Assert.False(UpdateSchedule.Due(UpdateFrequency.Monthly, january31.AddMonths(1).AddDays(1), january31.AddMonths(2), false));
+        Assert.False(UpdateSchedule.Due(UpdateFrequency.Daily, null, now, true, failed: now.AddMinutes(-59)));
+        Assert.True(UpdateSchedule.Due(UpdateFrequency.Daily, now, now, false, failed: now.AddHours(-1)));
+        Assert.False(UpdateSchedule.Due(UpdateFrequency.Manual, now.AddDays(-9), now, false, failed: now.AddHours(-2)));
+        Assert.True(UpdateSchedule.Due(UpdateFrequency.Manual, now.AddHours(-1), now, false, mandatoryPending: true));
+        Assert.False(UpdateSchedule.Due(UpdateFrequency.Manual, now.AddMinutes(-30), now, false, mandatoryPending: true));
+        Assert.True(UpdateSchedule.MandatoryAttemptDue(null, now));
+        Assert.False(UpdateSchedule.MandatoryAttemptDue(now.AddMinutes(-29), now));
+        Assert.True(UpdateSchedule.MandatoryAttemptDue(now.AddMinutes(-30), now));
     }
 
     [Fact]

@@ -7,6 +7,11 @@ namespace RalviTia.Tray;
 internal sealed partial class MainForm
 {
     private string? accountSid;
+    private string trayJobText = "RalviTia";
+
+    // O texto do ícone: a operação em andamento e o download de uma atualização, com suas porcentagens.
+    private void ShowTrayText()
+        => trayIcon.Text = trayJobText + (updates.DownloadPercent is int percent ? $" - Atualização: {percent}%" : "");
 
     // O painel fala português; só uma interface do Windows em inglês recebe o texto em inglês.
     internal static string L(string portuguese, string english)
@@ -35,7 +40,7 @@ internal sealed partial class MainForm
 
     // Um balão, o aviso acessível e a fala nativa anunciam cada operação nova e cada mudança
     // de estado das operações desta conta; a primeira leitura só registra os estados já
-    // existentes. O texto do ícone informa a operação em andamento e sua porcentagem.
+    // existentes.
     private void RefreshJobsTray()
     {
         List<BackgroundJobStatus> jobs;
@@ -60,7 +65,8 @@ internal sealed partial class MainForm
         }
         foreach (var gone in jobStates.Keys.Except(jobs.Select(job => job.Id)).ToArray()) jobStates.Remove(gone);
         var running = jobs.FirstOrDefault(job => job.Active);
-        trayIcon.Text = running is null ? "RalviTia" : $"RalviTia - {JobTitle(running)}: {running.Percent}%";
+        trayJobText = running is null ? "RalviTia" : $"RalviTia - {JobTitle(running)}: {running.Percent}%";
+        ShowTrayText();
         jobsPrimed = true;
     }
 }

@@ -65,7 +65,9 @@ internal sealed partial class MainForm : AccessibleForm
             CanAutoUpdate);
         updates.Changed += () =>
         {
-            if (IsDisposed || updates.Installing == installingUpdate) return;
+            if (IsDisposed) return;
+            ShowTrayText();
+            if (updates.Installing == installingUpdate) return;
             installingUpdate = updates.Installing;
             if (progressWindow is { IsDisposed: false })
                 progressWindow.Enabled = !installingUpdate;

@@ -11,6 +11,7 @@ internal sealed class UserInterfacePreferences
     public TrayHotkeySettings TrayHotkey { get; set; } = TrayHotkeySettings.Default;
     public UpdateFrequency UpdateFrequency { get; set; } = UpdateFrequency.Daily;
     public DateTimeOffset? LastUpdateCheck { get; set; }
+    public bool MandatoryUpdatePending { get; set; }
 
     public static string DirectoryPath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalviTiaWinFsp");

@@ -5,8 +5,8 @@ using RalviTia.Updates;
 namespace RalviTia.Tray;
 
 /// <summary>
-/// Configurações: Segurança, Fala nativa, Ajuda guiada, Mensagens, Atualizações, Atalhos e
-/// Início com o Windows. OK salva tudo; Cancelar deixa tudo como estava.
+/// Configurações: Geral (início com o Windows), Segurança, Fala nativa, Ajuda guiada, Mensagens,
+/// Atualizações e Atalhos. Salvar guarda tudo; Cancelar deixa tudo como estava.
 /// </summary>
 internal sealed class SettingsForm : AccessibleForm
 {
@@ -24,22 +24,24 @@ internal sealed class SettingsForm : AccessibleForm
     private readonly NumericUpDown rate = new() { Minimum = -10, Maximum = 10, AccessibleName = "Velocidade da fala" };
     private readonly NumericUpDown pitch = new() { Minimum = -5, Maximum = 5, AccessibleName = "Tonalidade da fala" };
     private readonly WindowsCheckBox echo = new() { Text = "Falar cada palavra digitada" };
+    private readonly Button testVoice = new() { Text = "Testar voz", AutoSize = true };
     private readonly WindowsCheckBox help = new() { Text = "Ligar a ajuda guiada" };
     private readonly NumericUpDown delay = new() { Minimum = 100, Maximum = 5000, Increment = 50, AccessibleName = "Espera da ajuda guiada, em milissegundos" };
     private readonly WindowsCheckBox protectConfirmation = new() { Text = "Confirmar antes de proteger uma pasta" };
     private readonly WindowsCheckBox unprotectConfirmation = new() { Text = "Confirmar antes de desproteger uma pasta" };
     private readonly ComboBox frequency = new() { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "Procurar atualizações" };
     private readonly TextBox updateStatus = new() { Multiline = true, ReadOnly = true, Height = 90, AccessibleName = "Estado das atualizações" };
-    private readonly Button checkNow = new() { Text = "Procurar agora", AutoSize = true };
-    private readonly Button install = new() { Text = "Instalar atualização", AutoSize = true, Enabled = false };
+    private readonly Button checkNow = new() { Text = "Procurar atualizações", AutoSize = true };
+    private readonly Button install = new() { Text = "Baixar e instalar atualização", AutoSize = true, Enabled = false };
+    private readonly Button cancelUpdate = new() { Text = "Cancelar consulta ou download", AutoSize = true, Enabled = false };
     private readonly WindowsCheckBox control = new() { Text = "Ctrl" }, alt = new() { Text = "Alt" }, shift = new() { Text = "Shift" }, windows = new() { Text = "Windows" };
     private readonly ComboBox key = new() { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "Tecla do atalho da bandeja" };
     private readonly Button defaultHotkey = new() { Text = "Restaurar atalho padrão", AutoSize = true };
-    private readonly WindowsCheckBox startWithWindows = new() { Text = "Abrir o painel junto com o Windows" };
+    private readonly WindowsCheckBox startWithWindows = new() { Text = "Iniciar junto com o Windows" };
     private readonly TextBox startupStatus = new() { Multiline = true, ReadOnly = true, Height = 130, ScrollBars = ScrollBars.Vertical, AccessibleName = "Estado do início automático" };
     private readonly Button verify = new() { Text = "Verificar auto-início", AutoSize = true };
     private readonly Button repair = new() { Text = "Corrigir auto-início", AutoSize = true, Enabled = false };
-    private readonly Button ok = new() { Text = "OK", AutoSize = true };
+    private readonly Button ok = new() { Text = "Salvar", AutoSize = true };
     private bool busy;
 
     public SettingsForm(UpdateController updates, Func<TrayHotkeySettings, bool, bool> changeTrayHotkey)
@@ -50,16 +52,16 @@ internal sealed class SettingsForm : AccessibleForm
         Width = 720; Height = 560; MinimumSize = new(620, 480);
         StartPosition = FormStartPosition.CenterParent;
         var tabs = new TabControl { Dock = DockStyle.Fill, AccessibleName = "Guias de configuração" };
+        tabs.TabPages.Add(Page("Geral", startWithWindows, Buttons(verify, repair), startupStatus));
         tabs.TabPages.Add(Page("Segurança",
             Row("Prazo para digitar a senha (5 a 90 segundos):", timeout), Row("Senha mestra (só para alterar o prazo):", master)));
-        tabs.TabPages.Add(Page("Fala nativa", speech, Row("Voz:", voice), Row("Velocidade:", rate), Row("Tonalidade:", pitch), echo));
+        tabs.TabPages.Add(Page("Fala nativa", speech, Row("Voz:", voice), Row("Velocidade:", rate), Row("Tonalidade:", pitch), echo, testVoice));
         tabs.TabPages.Add(Page("Ajuda guiada", help, Row("Espera antes da dica (milissegundos):", delay)));
         tabs.TabPages.Add(Page("Mensagens", new AccessibleLabel { AutoSize = true, Text = "Confirmações dispensadas com \"Não exibir novamente\" voltam a aparecer quando marcadas." },
             protectConfirmation, unprotectConfirmation));
-        tabs.TabPages.Add(Page("Atualizações", Row("Procurar atualizações:", frequency), Buttons(checkNow, install), updateStatus));
+        tabs.TabPages.Add(Page("Atualizações", Row("Procurar atualizações:", frequency), Buttons(checkNow, install, cancelUpdate), updateStatus));
         tabs.TabPages.Add(Page("Atalhos", new AccessibleLabel { AutoSize = true, Text = "Atalho que mostra ou oculta o painel (inclua Alt ou Ctrl e uma tecla):" },
             Buttons(control, alt, shift, windows), Row("Tecla:", key), defaultHotkey));
-        tabs.TabPages.Add(Page("Início", startWithWindows, Buttons(verify, repair), startupStatus));
         var buttons = new AccessibleFlowLayoutPanel { AutoSize = true, Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Padding = new(8) };
         var cancel = new Button { Text = "Cancelar", AutoSize = true, DialogResult = DialogResult.Cancel };
         buttons.Controls.Add(cancel);
@@ -72,6 +74,11 @@ internal sealed class SettingsForm : AccessibleForm
         ok.Click += async (_, _) => await SaveAsync();
         checkNow.Click += async (_, _) => await CheckUpdatesAsync();
         install.Click += async (_, _) => await InstallUpdateAsync();
+        cancelUpdate.Click += (_, _) => updates.Cancel();
+        updates.Changed += ShowDownload;
+        FormClosed += (_, _) => updates.Changed -= ShowDownload;
+        testVoice.Click += (_, _) => NativeSpeech.Controller?.Output.Speak("Esta é a voz da fala nativa do RalviTia.",
+            (voice.SelectedItem as SpeechVoice)?.Id ?? "", (int)rate.Value, (int)pitch.Value, true);
         verify.Click += async (_, _) => await AutoStartAsync(repairing: false);
         repair.Click += async (_, _) => await AutoStartAsync(repairing: true);
         defaultHotkey.Click += (_, _) => ShowHotkey(TrayHotkeySettings.Default);
@@ -123,7 +130,7 @@ internal sealed class SettingsForm : AccessibleForm
         delay.Value = Math.Clamp(NativeSpeech.HelpOptions.DelayMilliseconds, 100, 5000);
         protectConfirmation.Checked = preferences.ShowProtectConfirmation;
         unprotectConfirmation.Checked = preferences.ShowUnprotectConfirmation;
-        frequency.Items.AddRange(["Somente quando eu pedir", "Ao iniciar o painel", "Uma vez por dia", "Uma vez por semana", "Uma vez por mês"]);
+        frequency.Items.AddRange(["Somente pelo botão Procurar atualizações", "Ao iniciar o programa", "Diariamente", "Semanalmente", "Mensalmente"]);
         frequency.SelectedIndex = (int)preferences.UpdateFrequency;
         updateStatus.Text = (preferences.LastUpdateCheck is { } last ? "Última procura: " + last.ToLocalTime().ToString("g") + "." : "Nenhuma procura registrada.")
             + (updates.Pending is { } pending ? $" Versão {pending.Version.ToString(3)} disponível." : "");
@@ -201,11 +208,19 @@ internal sealed class SettingsForm : AccessibleForm
         }
     }
 
+    private void ShowDownload()
+    {
+        if (IsDisposed) return;
+        cancelUpdate.Enabled = updates.DownloadPercent is not null && updates.Pending is { Mandatory: false };
+        if (updates.DownloadPercent is int percent) updateStatus.Text = $"Baixando e conferindo o instalador: {percent}%.";
+    }
+
     private async Task CheckUpdatesAsync()
     {
-        if (busy) return;
+        if (busy || updates.Busy) return;
         busy = true;
         checkNow.Enabled = false;
+        cancelUpdate.Enabled = true;
         updateStatus.Text = "Procurando atualizações...";
         try
         {
@@ -215,36 +230,33 @@ internal sealed class SettingsForm : AccessibleForm
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or OperationCanceledException)
         {
-            updateStatus.Text = "Não foi possível procurar atualizações: " + ex.Message;
+            updateStatus.Text = ex is OperationCanceledException ? "Consulta cancelada." : "Não foi possível procurar atualizações: " + ex.Message;
         }
         finally
         {
             busy = false;
-            if (!IsDisposed) { checkNow.Enabled = true; Notify(updateStatus.Text); }
+            if (!IsDisposed) { checkNow.Enabled = true; cancelUpdate.Enabled = false; Notify(updateStatus.Text); }
         }
     }
 
+    // O download continua se a janela for fechada; ela não fica ocupada enquanto ele dura.
     private async Task InstallUpdateAsync()
     {
-        if (busy || updates.Pending is not { } candidate) return;
-        busy = true;
+        if (busy || updates.Busy || updates.Pending is not { } candidate) return;
         install.Enabled = false;
         updateStatus.Text = "Baixando e conferindo o instalador...";
         try
         {
             await updates.InstallAsync(candidate);
-            updateStatus.Text = "O instalador foi encerrado.";
+            if (!IsDisposed) updateStatus.Text = "O instalador foi encerrado.";
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
-            updateStatus.Text = "A atualização não foi instalada: " + ex.Message;
+            if (IsDisposed) return;
+            updateStatus.Text = ex is OperationCanceledException ? "Download cancelado." : "A atualização não foi instalada: " + ex.Message;
             install.Enabled = true;
         }
-        finally
-        {
-            busy = false;
-            if (!IsDisposed) Notify(updateStatus.Text);
-        }
+        if (!IsDisposed) Notify(updateStatus.Text);
     }
 
     private async Task AutoStartAsync(bool repairing)
@@ -260,6 +272,12 @@ internal sealed class SettingsForm : AccessibleForm
             startupStatus.Text = check.Message;
             repair.Enabled = check.CanRepair;
             Notify(check.Message);
+        }
+        catch (Exception ex)
+        {
+            if (IsDisposed) return;
+            startupStatus.Text = (repairing ? "Não foi possível corrigir o auto-início: " : "Não foi possível verificar o auto-início: ") + ex.Message;
+            Notify(startupStatus.Text);
         }
         finally
         {

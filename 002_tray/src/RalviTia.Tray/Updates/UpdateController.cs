@@ -6,6 +6,7 @@ namespace RalviTia.Updates;
 /// <summary>
 /// Procura atualizações conforme a frequência escolhida, oferece uma versão opcional e
 /// instala uma obrigatória quando o painel está livre, sempre com o instalador conferido.
+/// Uma consulta ou o download de uma opcional pode ser cancelado; o de uma obrigatória, não.
 /// </summary>
 internal sealed class UpdateController : IDisposable
 {
@@ -13,6 +14,8 @@ internal sealed class UpdateController : IDisposable
     private readonly IUpdateSource source;
     private readonly IUpdateInstallationHost host;
     private readonly CancellationTokenSource lifetime = new();
+    private CancellationTokenSource? operation;
+    private DateTimeOffset? failedCheck, mandatoryAttempt;
     private readonly Version installed = Version.Parse(typeof(UpdateController).Assembly.GetName().Version!.ToString(3));
     private UpdateCandidate? pending;
     private Version? offered, announced;
@@ -30,6 +33,8 @@ internal sealed class UpdateController : IDisposable
     }
 
     public bool Installing { get; private set; }
+    public int? DownloadPercent { get; private set; }
+    public bool Busy => checking || Installing || DownloadPercent is not null;
     public UpdateCandidate? Pending => pending;
     public event Action? Changed;
     public event Action<string>? Notice;
@@ -37,21 +42,28 @@ internal sealed class UpdateController : IDisposable
     public async Task CheckDueAsync(bool startup)
     {
         var preferences = UserInterfacePreferences.Load();
-        if (checking || Installing || !canCheck() || !UpdateSchedule.Due(preferences.UpdateFrequency, preferences.LastUpdateCheck, DateTimeOffset.UtcNow, startup)) return;
+        if (Busy || !canCheck() || !UpdateSchedule.Due(preferences.UpdateFrequency, preferences.LastUpdateCheck, DateTimeOffset.UtcNow, startup,
+            failedCheck, preferences.MandatoryUpdatePending && pending is null)) return;
         try { await CheckNowAsync(); }
-        catch (Exception exception) when (exception is HttpRequestException or IOException or InvalidDataException or OperationCanceledException) { }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or InvalidDataException or OperationCanceledException)
+        { failedCheck = DateTimeOffset.UtcNow; }
     }
+
+    public void Cancel() => operation?.Cancel();
 
     // Consulta os servidores agora e devolve a versão nova, se houver.
     public async Task<UpdateCandidate?> CheckNowAsync()
     {
         checking = true;
+        using var cancel = operation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         try
         {
-            var probe = await source.CheckAsync(installed, lifetime.Token);
+            var probe = await source.CheckAsync(installed, cancel.Token);
             var preferences = UserInterfacePreferences.Load();
             preferences.LastUpdateCheck = DateTimeOffset.UtcNow;
+            preferences.MandatoryUpdatePending = probe.Candidate?.Mandatory == true;
             preferences.Save();
+            failedCheck = null;
             pending = probe.Candidate;
             if (pending is not null && pending.Version != announced)
             {
@@ -62,18 +74,20 @@ internal sealed class UpdateController : IDisposable
             }
             return pending;
         }
-        finally { checking = false; }
+        finally { checking = false; operation = null; }
     }
 
     public async Task InstallRequiredAsync(IWin32Window owner)
     {
-        if (pending is not { } candidate || Installing || !canInstallAutomatically()) return;
+        if (pending is not { } candidate || Busy || !canInstallAutomatically()) return;
         if (!candidate.Mandatory)
         {
             if (offered == candidate.Version) return;
             offered = candidate.Version;
             if (!host.ConfirmOptional(owner, candidate)) return;
         }
+        else if (!UpdateSchedule.MandatoryAttemptDue(mandatoryAttempt, DateTimeOffset.UtcNow)) return;
+        else mandatoryAttempt = DateTimeOffset.UtcNow;
         try { await InstallAsync(candidate); }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
@@ -81,22 +95,49 @@ internal sealed class UpdateController : IDisposable
         }
     }
 
-    // Baixa e confere o instalador (até três tentativas) e o abre pela instalação atual.
+    // Baixa e confere o instalador (até três tentativas), com a porcentagem em DownloadPercent, e o
+    // abre pela instalação atual. Antes de uma obrigatória, quinze segundos para salvar e fechar os
+    // arquivos, e a espera de um pedido de senha ou outra janela de operação terminar.
     public async Task InstallAsync(UpdateCandidate candidate)
     {
+        DownloadedUpdate? download = null;
+        using (var cancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token))
+        {
+            if (!candidate.Mandatory) operation = cancel;
+            DownloadPercent = 0;
+            Changed?.Invoke();
+            var progress = new Progress<int>(percent => { if (DownloadPercent is null) return; DownloadPercent = percent; Changed?.Invoke(); });
+            try
+            {
+                for (int attempt = 1; download is null; attempt++)
+                {
+                    try { download = await source.DownloadAsync(candidate, progress, cancel.Token); }
+                    catch (Exception exception) when (attempt < 3 && exception is HttpRequestException or IOException)
+                    { await host.Delay(TimeSpan.FromSeconds(10 * attempt), cancel.Token); }
+                }
+            }
+            finally
+            {
+                DownloadPercent = null;
+                operation = null;
+                Changed?.Invoke();
+            }
+        }
+        if (candidate.Mandatory)
+        {
+            Notice?.Invoke($"A versão obrigatória {candidate.Version.ToString(3)} será instalada em quinze segundos. Salve e feche os arquivos abertos.");
+            await host.Delay(TimeSpan.FromSeconds(15), lifetime.Token);
+            while (!canInstallAutomatically()) await host.Delay(TimeSpan.FromSeconds(5), lifetime.Token);
+        }
         Installing = true;
         Changed?.Invoke();
         try
         {
-            DownloadedUpdate? download = null;
-            for (int attempt = 1; download is null; attempt++)
-            {
-                try { download = await source.DownloadAsync(candidate, null, lifetime.Token); }
-                catch (Exception exception) when (attempt < 3 && exception is HttpRequestException or IOException)
-                { await host.Delay(TimeSpan.FromSeconds(10 * attempt), lifetime.Token); }
-            }
             await host.LaunchAsync(download.Path, AppContext.BaseDirectory, [], lifetime.Token);
             pending = null;
+            var preferences = UserInterfacePreferences.Load();
+            preferences.MandatoryUpdatePending = false;
+            preferences.Save();
         }
         finally
         {
@@ -133,5 +174,6 @@ internal sealed class WindowsUpdateInstallationHost : IUpdateInstallationHost
             WorkingDirectory = installedDirectory
         }) ?? throw new IOException("O instalador não iniciou.");
         await process.WaitForExitAsync(token);
+        if (process.ExitCode != 0) throw new IOException($"O instalador não concluiu a atualização (código {process.ExitCode}).");
     }
 }

@@ -41,18 +41,32 @@ internal sealed record UpdateRelease(Version Version, long Length, string Sha256
 
 internal static class UpdateSchedule
 {
-    // Manual só procura quando pedido; as demais procuram ao iniciar quando o prazo venceu.
-    public static bool Due(UpdateFrequency frequency, DateTimeOffset? last, DateTimeOffset now, bool startup) => frequency switch
+    public static readonly TimeSpan Retry = TimeSpan.FromHours(1), MandatorySpacing = TimeSpan.FromMinutes(30);
+
+    // Manual só procura quando pedido, salvo uma obrigatória pendente de antes do reinício, consultada
+    // de novo em até uma hora. Uma falha é tentada de novo após uma hora. As demais procuram ao iniciar
+    // ou quando o prazo venceu; o mensal vence no mesmo dia do mês seguinte, ou no último dia dele.
+    public static bool Due(UpdateFrequency frequency, DateTimeOffset? last, DateTimeOffset now, bool startup,
+        DateTimeOffset? failed = null, bool mandatoryPending = false)
     {
-        UpdateFrequency.Manual => false,
-        UpdateFrequency.OnStartup => startup,
-        _ => last is null || now - last.Value >= (frequency switch
+        if (frequency == UpdateFrequency.Manual && !mandatoryPending) return false;
+        if (failed is { } failure) return now - failure >= Retry;
+        if (mandatoryPending && (last is null || now - last.Value >= Retry)) return true;
+        return frequency switch
         {
-            UpdateFrequency.Daily => TimeSpan.FromDays(1),
-            UpdateFrequency.Weekly => TimeSpan.FromDays(7),
-            _ => TimeSpan.FromDays(30)
-        }) || last.Value > now
-    };
+            UpdateFrequency.Manual => false,
+            UpdateFrequency.OnStartup => startup,
+            _ => last is null || last.Value > now || now >= frequency switch
+            {
+                UpdateFrequency.Daily => last.Value.AddDays(1),
+                UpdateFrequency.Weekly => last.Value.AddDays(7),
+                _ => last.Value.AddMonths(1)
+            }
+        };
+    }
+
+    // Uma nova tentativa automática de instalar uma obrigatória espera 30 minutos.
+    public static bool MandatoryAttemptDue(DateTimeOffset? last, DateTimeOffset now) => last is null || now - last.Value >= MandatorySpacing;
 }
 
 /// <summary>Apaga as pastas de download que sobraram de verificações anteriores.</summary>
