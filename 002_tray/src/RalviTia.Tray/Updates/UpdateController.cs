@@ -19,7 +19,7 @@ internal sealed class UpdateController : IDisposable
     private readonly Version installed = Version.Parse(typeof(UpdateController).Assembly.GetName().Version!.ToString(3));
     private UpdateCandidate? pending;
     private Version? offered, announced;
-    private bool checking, disposed;
+    private bool checking, waiting, disposed;
 
     public UpdateController(Func<bool> canCheck, Func<bool> canInstallAutomatically)
         : this(canCheck, canInstallAutomatically, new InstallerUpdateSource(), new WindowsUpdateInstallationHost()) { }
@@ -34,7 +34,7 @@ internal sealed class UpdateController : IDisposable
 
     public bool Installing { get; private set; }
     public int? DownloadPercent { get; private set; }
-    public bool Busy => checking || Installing || DownloadPercent is not null;
+    public bool Busy => checking || waiting || Installing || DownloadPercent is not null;
     public UpdateCandidate? Pending => pending;
     public event Action? Changed;
     public event Action<string>? Notice;
@@ -126,8 +126,13 @@ internal sealed class UpdateController : IDisposable
         if (candidate.Mandatory)
         {
             Notice?.Invoke($"A versão obrigatória {candidate.Version.ToString(3)} será instalada em quinze segundos. Salve e feche os arquivos abertos.");
-            await host.Delay(TimeSpan.FromSeconds(15), lifetime.Token);
-            while (!canInstallAutomatically()) await host.Delay(TimeSpan.FromSeconds(5), lifetime.Token);
+            waiting = true;
+            try
+            {
+                await host.Delay(TimeSpan.FromSeconds(15), lifetime.Token);
+                while (!canInstallAutomatically()) await host.Delay(TimeSpan.FromSeconds(5), lifetime.Token);
+            }
+            finally { waiting = false; }
         }
         Installing = true;
         Changed?.Invoke();
