@@ -211,7 +211,7 @@ internal sealed class SettingsForm : AccessibleForm
     private void ShowDownload()
     {
         if (IsDisposed) return;
-        cancelUpdate.Enabled = updates.DownloadPercent is not null && updates.Pending is { Mandatory: false };
+        cancelUpdate.Enabled = updates.CanCancel;
         if (updates.DownloadPercent is int percent) updateStatus.Text = $"Baixando e conferindo o instalador: {percent}%.";
     }
 

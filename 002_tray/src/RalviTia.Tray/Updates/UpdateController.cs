@@ -35,6 +35,7 @@ internal sealed class UpdateController : IDisposable
     public bool Installing { get; private set; }
     public int? DownloadPercent { get; private set; }
     public bool Busy => checking || waiting || Installing || DownloadPercent is not null;
+    public bool CanCancel => operation is not null;
     public UpdateCandidate? Pending => pending;
     public event Action? Changed;
     public event Action<string>? Notice;

@@ -41,7 +41,7 @@ internal sealed record UpdateRelease(Version Version, long Length, string Sha256
 
 internal static class UpdateSchedule
 {
-    public static readonly TimeSpan Retry = TimeSpan.FromHours(1), MandatorySpacing = TimeSpan.FromMinutes(30);
+    private static readonly TimeSpan Retry = TimeSpan.FromHours(1), MandatorySpacing = TimeSpan.FromMinutes(30);
 
     // Manual só procura quando pedido, salvo uma obrigatória pendente de antes do reinício, consultada
     // de novo em até uma hora. Uma falha é tentada de novo após uma hora. As demais procuram ao iniciar
