@@ -181,6 +181,18 @@ public sealed class ControlTests
         Assert.Throws<IOException>(() => removals.Prepare(folder.Path, false, "S-1", Session));
     }
 
+    [Fact]
+    public void RemovalChecksPrepareAndConfirmFromSeveralConnections()
+    {
+        var removals = new FolderRemovalCoordinator(new FakeRemovalHost(folder));
+        Parallel.For(0, 20_000, _ =>
+        {
+            var preview = removals.Prepare(folder.Path, true, "S-1", Session);
+            var refused = Assert.Throws<IOException>(() => removals.Confirm(folder.Path, preview.Token, true, "S-2", Session));
+            Assert.StartsWith("A confirmação expirou", refused.Message);
+        });
+    }
+
     private sealed class FakeOperations : IControlOperations
     {
         public ProtectedFolderRecord Folder = new();

@@ -27,11 +27,15 @@ internal sealed class FolderRemovalCoordinator
         if (host.Busy(record.Id))
             throw new IOException("Pause a operação desta pasta e aguarde sua interrupção antes de remover o cadastro.");
         IReadOnlyList<FolderStorageObject> inventory = host.Inspect(record, deleting);
-        foreach (string key in pending.Where(p => p.Value.Expires <= Now).Select(p => p.Key).ToArray()) pending.Remove(key);
-        if (pending.Count >= 128)
-            throw new IOException("Há muitas confirmações pendentes. Aguarde alguns minutos e tente novamente.");
-        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
-        pending[token] = new(user, session, State(record), deleting, inventory, Now.AddMinutes(3));
+        string token;
+        lock (pending)
+        {
+            foreach (string key in pending.Where(p => p.Value.Expires <= Now).Select(p => p.Key).ToArray()) pending.Remove(key);
+            if (pending.Count >= 128)
+                throw new IOException("Há muitas confirmações pendentes. Aguarde alguns minutos e tente novamente.");
+            token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+            pending[token] = new(user, session, State(record), deleting, inventory, Now.AddMinutes(3));
+        }
         return new(token, record.Path, record.StoragePath, record.StagingPath, deleting,
             deleting
                 ? "Os restos identificados do armazenamento serão apagados. Essa ação não restaura nem descriptografa arquivos."
@@ -40,7 +44,9 @@ internal sealed class FolderRemovalCoordinator
 
     public string Confirm(string path, string token, bool deleting, string user, int session)
     {
-        if (!pending.Remove(token, out Pending? request) || request.User != user || request.Session != session ||
+        Pending? request;
+        lock (pending) pending.Remove(token, out request);
+        if (request is null || request.User != user || request.Session != session ||
             request.Deleting != deleting || request.Expires <= Now)
             throw new IOException("A confirmação expirou ou não pertence a esta sessão/opção. Repita Remover cadastro sem restaurar.");
         ProtectedFolderRecord record = host.Find(path);
