@@ -35,19 +35,22 @@ internal static class CloudRiskWarning
         const string caption = "Pasta possivelmente sincronizada com a nuvem";
         using var form = new AccessibleForm
         {
-            Text = caption, Width = 560, Height = 300, StartPosition = FormStartPosition.CenterParent,
-            MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog
+            Text = caption, AccessibleName = caption, Width = 700, Height = 420, MinimumSize = new(550, 330),
+            StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false
         };
-        var panel = new AccessibleTableLayoutPanel { Dock = DockStyle.Fill, Padding = new(16), ColumnCount = 1 };
-        panel.Controls.Add(new AccessibleLabel { AutoSize = true, MaximumSize = new(510, 0), Text = message });
-        var buttons = new AccessibleFlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
-        var no = new Button { Text = "Não", AutoSize = true, DialogResult = DialogResult.No };
+        var panel = new AccessibleTableLayoutPanel { Dock = DockStyle.Fill, Padding = new(16), ColumnCount = 1, RowCount = 2 };
+        panel.RowStyles.Add(new(SizeType.Percent, 100));
+        panel.RowStyles.Add(new());
+        var body = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical, Text = message, AccessibleName = "Mensagem do aviso" };
+        panel.Controls.Add(body);
+        var buttons = new AccessibleFlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
+        var no = new Button { Text = "&Não", AutoSize = true, DialogResult = DialogResult.No };
+        buttons.Controls.Add(new Button { Text = "&Sim", AutoSize = true, DialogResult = DialogResult.Yes });
         buttons.Controls.Add(no);
-        buttons.Controls.Add(new Button { Text = "Sim", AutoSize = true, DialogResult = DialogResult.Yes });
         panel.Controls.Add(buttons);
         form.Controls.Add(panel);
         form.AcceptButton = form.CancelButton = no;
-        form.Shown += (_, _) => no.Focus();
+        form.Shown += (_, _) => { no.Focus(); body.SelectionLength = 0; };
         NativeSpeech.Speak(caption + ". " + message);
         return form.ShowDialog(owner) == DialogResult.Yes;
     }

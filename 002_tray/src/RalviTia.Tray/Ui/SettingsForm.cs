@@ -25,6 +25,8 @@ internal sealed class SettingsForm : AccessibleForm
     private readonly NumericUpDown pitch = new() { Minimum = -5, Maximum = 5, AccessibleName = "Tonalidade da fala" };
     private readonly WindowsCheckBox echo = new() { Text = "Falar cada palavra digitada" };
     private readonly Button testVoice = new() { Text = "Testar voz", AutoSize = true };
+    // A prévia tem voz própria: a da fala nativa é interrompida enquanto um leitor de telas está ativo.
+    private readonly SapiSpeechOutput voiceSample = new();
     private readonly WindowsCheckBox help = new() { Text = "Ligar a ajuda guiada" };
     private readonly NumericUpDown delay = new() { Minimum = 100, Maximum = 5000, Increment = 50, AccessibleName = "Espera da ajuda guiada, em milissegundos" };
     private readonly WindowsCheckBox protectConfirmation = new() { Text = "Confirmar antes de proteger uma pasta" };
@@ -74,10 +76,10 @@ internal sealed class SettingsForm : AccessibleForm
         ok.Click += async (_, _) => await SaveAsync();
         checkNow.Click += async (_, _) => await CheckUpdatesAsync();
         install.Click += async (_, _) => await InstallUpdateAsync();
-        cancelUpdate.Click += (_, _) => updates.Cancel();
+        cancelUpdate.Click += (_, _) => { if (updates.DownloadPercent is not null) updateStatus.Text = "Download cancelado."; updates.Cancel(); };
         updates.Changed += ShowDownload;
-        FormClosed += (_, _) => updates.Changed -= ShowDownload;
-        testVoice.Click += (_, _) => NativeSpeech.Controller?.Output.Speak("Esta é a voz da fala nativa do RalviTia.",
+        FormClosed += (_, _) => { updates.Changed -= ShowDownload; voiceSample.Dispose(); };
+        testVoice.Click += (_, _) => voiceSample.Speak("Esta é a voz da fala nativa do RalviTia.",
             (voice.SelectedItem as SpeechVoice)?.Id ?? "", (int)rate.Value, (int)pitch.Value, true);
         verify.Click += async (_, _) => await AutoStartAsync(repairing: false);
         repair.Click += async (_, _) => await AutoStartAsync(repairing: true);

@@ -54,6 +54,7 @@ internal sealed class SpaceEstimateForm : AccessibleForm
     private async Task EstimateAsync(string path)
     {
         refresh.Enabled = proceed.Enabled = false;
+        full = economical = null;
         try
         {
             var token = lifetime.Token;

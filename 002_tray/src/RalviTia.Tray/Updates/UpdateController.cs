@@ -88,12 +88,13 @@ internal sealed class UpdateController : IDisposable
             if (!host.ConfirmOptional(owner, candidate)) return;
         }
         else if (!UpdateSchedule.MandatoryAttemptDue(mandatoryAttempt, DateTimeOffset.UtcNow)) return;
-        else mandatoryAttempt = DateTimeOffset.UtcNow;
         try { await InstallAsync(candidate); }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (OperationCanceledException) { }
+        catch (Exception exception)
         {
             Notice?.Invoke("A atualização não foi instalada: " + exception.Message);
         }
+        finally { if (candidate.Mandatory) mandatoryAttempt = DateTimeOffset.UtcNow; }
     }
 
     // Baixa e confere o instalador (até três tentativas), com a porcentagem em DownloadPercent, e o
