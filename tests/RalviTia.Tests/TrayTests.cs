@@ -32,6 +32,10 @@ namespace RalviTia.Tests
             other.Set(ListedItemKind.Folder, "ID1", "");
             store.Reload();
             Assert.Equal("C:\\Fotos", store.Display(ListedItemKind.Folder, "ID1", "C:\\Fotos"));
+            store.Set(ListedItemKind.Folder, "ID2", "Casa");
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Throws<IOException>(() => store.Set(ListedItemKind.VirtualDisk, "D1", "Disco"));
+            Assert.Equal("Casa", new ItemAliasStore(file).Get(ListedItemKind.Folder, "ID2"));
             File.WriteAllText(file, "{");
             store.Reload();
             Assert.Equal("", store.Get(ListedItemKind.Folder, "ID1"));
@@ -73,6 +77,9 @@ namespace RalviTia.Tests
             File.WriteAllText(file, "{\"TrayHotkey\":{\"Modifiers\":8,\"Key\":65},\"StartWithWindows\":false}");
             loaded = UserInterfacePreferences.Load(file);
             Assert.Equal(("Alt+Shift+Windows+P", false), (loaded.TrayHotkey.ToString(), loaded.StartWithWindows));
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Throws<IOException>(() => UserInterfacePreferences.Load(file).Save(file));
+            Assert.False(UserInterfacePreferences.Load(file).StartWithWindows);
             File.WriteAllText(file, "[");
             Assert.True(UserInterfacePreferences.Load(file).StartWithWindows);
         }

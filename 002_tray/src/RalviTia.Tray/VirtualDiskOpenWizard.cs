@@ -126,7 +126,7 @@ internal sealed class VirtualDiskOpenWizard : AccessibleForm
                 if (status.Record.Error.Length > 0) throw new IOException(status.Record.Error);
                 return status.Record;
             }
-            if (DateTime.UtcNow >= deadline) throw new IOException("A operação continua pelo serviço. Acompanhe em Progresso das operações; o arquivo e o cadastro foram preservados.");
+            if (DateTime.UtcNow >= deadline) throw new TimeoutException("A operação continua pelo serviço. Acompanhe em Progresso das operações; o arquivo e o cadastro foram preservados.");
             await Task.Delay(400, lifetime.Token);
         }
     }
@@ -201,7 +201,7 @@ internal sealed class VirtualDiskOpenWizard : AccessibleForm
         next.Enabled = !busy && step < 4;
         next.Text = step == 3 ? "Concluir" : "Avançar >";
         cancel.Text = completed ? "OK" : started ? "Continuar em segundo plano" : "Cancelar";
-        AcceptButton = step == 3 ? cancel : completed ? cancel : next;
+        AcceptButton = step == 3 ? next : completed ? cancel : next;
         if (step == 3)
             review.Text = $"Imagem: {current?.ImagePath}{Environment.NewLine}{Volume}{Environment.NewLine}Unidade escolhida: {letter.SelectedItem}:{Environment.NewLine}Proteção: {(RequiresPassword ? "A senha/recuperação será usada somente para abrir esta unidade" : "Sem criptografia; não pede senha")}{Environment.NewLine}{Environment.NewLine}Concluir monta a unidade. A imagem permanece na lista após desmontar ou ejetar.";
         if (focus) { Notify(heading.Text); (step switch { 0 => (Control)path, 1 => partition, 2 => password, 3 => review, _ => progress }).Focus(); }
@@ -237,7 +237,7 @@ internal sealed class VirtualDiskOpenWizard : AccessibleForm
             }
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-        catch (Exception error) { if (!IsDisposed) { started = false; ShowStep(previousStep); AccessibleMessage.Show(this, error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); } }
+        catch (Exception error) { if (!IsDisposed) { if (error is not TimeoutException) { started = false; ShowStep(previousStep); } AccessibleMessage.Show(this, error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); } }
         finally { busy = false; if (!IsDisposed) { back.Enabled = step > 0 && step < 4; next.Enabled = step < 4; } }
     }
 

@@ -9,6 +9,7 @@ internal sealed class ItemAliasStore
     public static string DefaultAlias => "";
     private readonly string file;
     private Dictionary<ListedItemKind, Dictionary<string, string>> aliases = [];
+    private bool unread;
 
     public ItemAliasStore(string? file = null)
     {
@@ -39,6 +40,7 @@ internal sealed class ItemAliasStore
     {
         var value = Normalize(alias ?? "");
         Reload();
+        if (unread) throw new IOException("Os apelidos guardados não puderam ser lidos agora; tente novamente.");
         if (!aliases.TryGetValue(kind, out var items)) aliases[kind] = items = new(StringComparer.OrdinalIgnoreCase);
         if (value is null) items.Remove(id);
         else items[id] = value;
@@ -54,6 +56,7 @@ internal sealed class ItemAliasStore
 
     public void Reload()
     {
+        unread = false;
         try
         {
             aliases = File.Exists(file) && new FileInfo(file).Length <= 1024 * 1024
@@ -65,6 +68,7 @@ internal sealed class ItemAliasStore
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
             aliases = [];
+            unread = exception is not JsonException;
         }
     }
 }

@@ -12,6 +12,7 @@ internal sealed class UserInterfacePreferences
     public UpdateFrequency UpdateFrequency { get; set; } = UpdateFrequency.Daily;
     public DateTimeOffset? LastUpdateCheck { get; set; }
     public bool MandatoryUpdatePending { get; set; }
+    private bool unread;
 
     public static string DirectoryPath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalviTiaWinFsp");
@@ -30,12 +31,13 @@ internal sealed class UserInterfacePreferences
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
-            return new();
+            return new() { unread = exception is not JsonException };
         }
     }
 
     public void Save(string? file = null)
     {
+        if (unread) throw new IOException("As preferências guardadas não puderam ser lidas agora; nada foi alterado.");
         var path = file ?? FilePath;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";

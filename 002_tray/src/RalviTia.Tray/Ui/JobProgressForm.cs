@@ -45,7 +45,8 @@ internal sealed class JobProgressForm : AccessibleForm
 
     public JobProgressForm(Action background) : this(background, () =>
     {
-        var sid = WindowsIdentity.GetCurrent().User!.Value;
+        using var identity = WindowsIdentity.GetCurrent();
+        var sid = identity.User!.Value;
         return BackgroundJobFiles.Load()
             .Where(job => job.OwnerSid == sid
                 || (job.OwnerSid.Length == 0 && !job.Kind.StartsWith("vhd", StringComparison.Ordinal)))
