@@ -25,8 +25,7 @@ internal static class EncryptedProtection
             VaultHeader.CreateWithMasterRecovery(id, key, SecretStore.MasterRecovery(), folderPassword, recovery).Save(r.StoragePath);
             using(new VaultStore(r.StoragePath,id,key,true)){}
             SecretStore.SetFolderPassword(id,folderPassword);
-            state.Add(r);
-            StateStore.Save(state);
+            Locked(()=>{var s=StateStore.Load(); if(s.Any(x=>Overlap(root,x.Path)||Overlap(root,x.StoragePath)||Overlap(root,x.StagingPath))) throw new IOException("O caminho se sobrepõe a uma proteção existente."); s.Add(r); StateStore.Save(s);});
             return r;
         }
         catch

@@ -135,7 +135,7 @@ namespace FalaNativa
                 {
                     if (normalizedPitch == 0) throw;
                     plainVoices.Add(key);
-                    Call(voice, "Speak", text, 1 | 2 | 16);
+                    Call(voice, "Speak", text, 1 | (interrupt ? 2 : 0) | 16);
                 }
                 return true;
             }

@@ -33,7 +33,7 @@ internal static class StorageLayout
         string area=Path.Combine(Path.GetPathRoot(full)!,AreaName);
         return full.Equals(area,StringComparison.OrdinalIgnoreCase)
             || full.StartsWith(area+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)
-            || area.StartsWith(full+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);
+            || area.StartsWith(full.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);
     }
     private static StorageOrganizer Organizer()=>new(StateStore.StateFile,Journal,
         r=>Paths(StorageOrganizer.Text(r,"Path"),StorageOrganizer.Text(r,"Id"),r["IsEncrypted"]?.GetValue<bool>()??false),
