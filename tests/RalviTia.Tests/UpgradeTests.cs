@@ -90,8 +90,9 @@ public sealed class UpgradeTests : IDisposable
         string stub = Path.Combine(root, "storage-stub.py");
         File.WriteAllText(stub, """
             #!/usr/bin/env python3
-            import sys, json
+            import sys, json, time
             script = json.loads(sys.stdin.readline())["Script"]
+            if script == "lento": time.sleep(1)
             print('PPVHD:{"Id":"ready","Result":{"Ok":true}}', flush=True)
             for line in sys.stdin:
                 envelope = json.loads(line)
@@ -113,9 +114,14 @@ public sealed class UpgradeTests : IDisposable
         Assert.Equal(["Etapa eco"], stages);
         await process.Run(new { Action = "eco" }, default);
         Assert.Equal(1, process.Starts);
-        Assert.Equal("O componente de armazenamento falhou.", (await Assert.ThrowsAsync<IOException>(() => process.Run(new { Action = "falha" }, default))).Message);
+        Assert.Equal("O componente de armazenamento falhou.", (await Assert.ThrowsAsync<StorageCommandFailedException>(() => process.Run(new { Action = "falha" }, default))).Message);
 
         await Assert.ThrowsAsync<IOException>(() => process.Run(new { Action = "foreign" }, default));
+        Assert.Equal(7, (await process.Run(new { Action = "eco", Value = 7 }, default)).GetProperty("Value").GetInt32());
+        await using var slow = new StorageProcess("lento", stub, TimeSpan.FromSeconds(5));
+        using (var cancel = new CancellationTokenSource(300))
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => slow.Run(new { Action = "eco" }, cancel.Token));
+        Assert.Equal("lento", (await slow.Run(new { Action = "eco" }, default)).GetProperty("Script").GetString());
         await using var hanging = new StorageProcess("corpo", stub, TimeSpan.FromSeconds(1));
         var timeout = await Assert.ThrowsAsync<StorageCommandTimeoutException>(() => hanging.Run(new { Action = "hang" }, default));
         Assert.Contains("Solicitação inicial", timeout.Message);

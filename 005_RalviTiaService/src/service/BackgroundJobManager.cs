@@ -76,7 +76,7 @@ internal sealed class BackgroundJobManager
             current.Status.State = restore ? "Cancelling" : "Pausing";
             current.Status.Stage = restore ? "Preparando restauração dos originais" : "Pausando com segurança";
             BackgroundJobFiles.Save(current.Status);
-            current.Stop.Cancel();
+            try { current.Stop.Cancel(); } catch (ObjectDisposedException) { }
         }
     }
 

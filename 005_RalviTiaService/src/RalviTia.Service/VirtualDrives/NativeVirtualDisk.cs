@@ -57,15 +57,20 @@ internal static class NativeVirtualDisk
             if (result is not (0 or 997)) Check(result, path);
             using (handle)
             {
-                created();
                 bool cancelled = false;
-                while (!done.WaitOne(500))
+                try
                 {
-                    if (token.IsCancellationRequested && !cancelled) cancelled = CancelIoEx(handle, overlapped);
-                    if (GetVirtualDiskOperationProgress(handle, overlapped, out var progress) == 0 && progress.CompletionValue > 0)
-                        report(new(dynamic ? "Criando VHD dinâmico" : "Reservando o espaço do VHD pré-alocado",
-                            (int)Math.Clamp(progress.CurrentValue * 100 / progress.CompletionValue, 0, 99)));
+                    created();
+                    while (!done.WaitOne(500))
+                    {
+                        if (token.IsCancellationRequested && !cancelled) cancelled = CancelIoEx(handle, overlapped);
+                        if (GetVirtualDiskOperationProgress(handle, overlapped, out var progress) == 0 && progress.CompletionValue > 0)
+                            report(new(dynamic ? "Criando VHD dinâmico" : "Reservando o espaço do VHD pré-alocado",
+                                (int)Math.Clamp(progress.CurrentValue * 100 / progress.CompletionValue, 0, 99)));
+                    }
                 }
+                // The handle, the event and the overlapped memory stay until the native operation ends.
+                finally { if (!done.WaitOne(0)) { CancelIoEx(handle, overlapped); done.WaitOne(); } }
                 Check(GetVirtualDiskOperationProgress(handle, overlapped, out var final), path);
                 if (final.OperationStatus == 995 || cancelled) throw new OperationCanceledException(token);
                 Check((int)final.OperationStatus, path);

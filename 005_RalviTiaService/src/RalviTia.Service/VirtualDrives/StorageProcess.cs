@@ -72,7 +72,7 @@ try {
         try
         {
             token.ThrowIfCancellationRequested();
-            await EnsureStarted(token).WaitAsync(token);
+            try { await EnsureStarted(token); } catch { await StopLocked(); throw; }
             lastUsed = Stopwatch.GetTimestamp();
             idle.Change(idleTimeout, Timeout.InfiniteTimeSpan);
             var id = Guid.NewGuid().ToString("N");
@@ -97,9 +97,10 @@ try {
             {
                 throw new StorageCommandTimeoutException(stage, clock.Elapsed, ex);
             }
-            catch (IOException) when (progress is not null && reportedStage)
+            catch (Exception ex) when (ex is IOException or JsonException
+                && (ex is not StorageCommandFailedException || progress is not null && reportedStage))
             {
-                Kill(active);
+                await StopLocked();
                 throw;
             }
         }
@@ -169,7 +170,7 @@ try {
                 || ok.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
                 throw new IOException("O Windows retornou uma resposta de armazenamento inválida.");
             if (ok.ValueKind == JsonValueKind.False)
-                throw new IOException(result.TryGetProperty("Error", out var error) && error.ValueKind == JsonValueKind.String
+                throw new StorageCommandFailedException(result.TryGetProperty("Error", out var error) && error.ValueKind == JsonValueKind.String
                     ? error.GetString() : "O componente de armazenamento falhou. Confira o estado da unidade antes de repetir a operação.");
             return result.Clone();
         }
@@ -268,6 +269,8 @@ try {
         }
     }
 }
+
+internal sealed class StorageCommandFailedException(string? message) : IOException(message);
 
 internal sealed class StorageCommandTimeoutException(string stage, TimeSpan elapsed,
         Exception? inner)

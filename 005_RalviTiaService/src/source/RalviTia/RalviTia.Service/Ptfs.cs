@@ -79,7 +79,7 @@ internal abstract class Ptfs : FileSystemBase
         var desc = new FileDesc();
         if (Directory.Exists(path))
         {
-            if ((CreateOptions & FileNonDirectoryFile) != 0) throw new IOException("O caminho é uma pasta.", unchecked((int)0x80070005));
+            if ((CreateOptions & FileNonDirectoryFile) != 0) { FileNode = FileDesc = null!; FileInfo = default; NormalizedName = null!; return StatusFileIsADirectory; }
             desc.DirInfo = new DirectoryInfo(path);
         }
         else
