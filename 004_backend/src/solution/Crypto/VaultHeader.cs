@@ -135,9 +135,13 @@ internal sealed class VaultHeader
         Validate();
         string active = HeaderPath(root);
         if (File.Exists(active)) throw new IOException("O cabeçalho existente não foi substituído.");
-        string temporary = active + ".tmp";
-        using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-        { JsonSerializer.Serialize(stream, this); stream.Flush(true); }
-        File.Move(temporary, active);
+        string temporary = active + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            { JsonSerializer.Serialize(stream, this); stream.Flush(true); }
+            File.Move(temporary, active);
+        }
+        finally { File.Delete(temporary); }
     }
 }

@@ -47,7 +47,7 @@ internal sealed class VaultStore : IDisposable
         using (var tx = db.BeginTransaction()) { Save(parent, tx); tx.Commit(); } Retire(id); } }
     public void Rename(string from, string to, bool replace) { lock (gate) { Check(); var (source, oldName) = Parent(from); var (target, newName) = Parent(to); if (source.Id == target.Id) target = source; if (!source.Children.TryGetValue(oldName, out var id)) throw new FileNotFoundException("Arquivo não encontrado."); var node = ReadNode(id); if (node.Directory) { var ancestor = target; var guard = new HashSet<string>(); while (true) { if (ancestor.Id == id || !guard.Add(ancestor.Id)) throw new IOException("Uma pasta não pode ser movida para dentro dela mesma."); if (ancestor.Id == RootId) break; ancestor = ReadNode(ancestor.ParentId); } }
             string? old = null; if (target.Children.TryGetValue(newName, out var existing) && existing != id) { if (!replace || ReadNode(existing).Directory || node.Directory) throw new IOException("O destino já existe.", unchecked((int)0x800700B7)); old = existing; }
-            source.Children.Remove(oldName); target.Children.Remove(newName); target.Children.Add(newName, id); node.ParentId = target.Id; Touch(node); Touch(source); Touch(target);
+            source.Children.Remove(oldName); target.Children.Remove(newName); target.Children.Add(newName, id); node.ParentId = target.Id; node.ChangeTime = DateTime.UtcNow.ToFileTimeUtc(); Touch(source); Touch(target);
             using var tx = db.BeginTransaction(); Save(source, tx); if (source.Id != target.Id) Save(target, tx); Save(node, tx); tx.Commit();
             if (old is not null) Retire(old);
         }
