@@ -9,14 +9,13 @@ namespace RalviTia.VirtualDisks;
 internal sealed class VirtualDiskStore(string path)
 {
  readonly object gate=new();
- string file=path;
  public List<VirtualDiskRecord>Load()
  {
   lock(gate)
   {
-   if(!File.Exists(file))return[];
-   if(new FileInfo(file).Length>4L*1024*1024)throw new InvalidDataException("Cadastro de unidades muito grande.");
-   using var f=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Write|FileShare.Delete);
+   if(!File.Exists(path))return[];
+   if(new FileInfo(path).Length>4*VirtualDiskPolicy.MiB)throw new InvalidDataException("Cadastro de unidades muito grande.");
+   using var f=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Write|FileShare.Delete);
    var r=JsonSerializer.Deserialize<List<VirtualDiskRecord>>(f)??throw new InvalidDataException("Cadastro de unidades inválido.");
    if(r.Any(x=>!Guid.TryParseExact(x.Id,"N",out _)||x.OwnerSid.Length is<=0or>256||x.ImagePath.Length>1024)||r.Select(x=>x.Id).Distinct().Count()!=r.Count)throw new InvalidDataException("Cadastro de unidades contém identificadores inválidos.");
    return r;
@@ -28,12 +27,12 @@ internal sealed class VirtualDiskStore(string path)
   {
    var r=Load();
    action(r);
-   Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-   var tmp=file+"."+Guid.NewGuid().ToString("N")+".tmp";
+   Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+   var tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
    try
    {
     using(var f=new FileStream(tmp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){JsonSerializer.Serialize(f,r);f.Flush(true);}
-    File.Move(tmp,file,true);
+    File.Move(tmp,path,true);
    }finally{File.Delete(tmp);}
   }
  }

@@ -128,7 +128,7 @@ internal static class VirtualDiskIdentity
         // and capacity already match. A different identifier is never adopted.
         if (capacityMetadataMatches && r.NativeIdVersion == 0) r.NativeIdVersion = actual.NativeIdVersion;
 
-        var changes = new System.Collections.Generic.List<string>();
+        var changes = new List<string>();
         if (!nativeIdMatches)
         {
             if (legacyVhdx)
@@ -172,7 +172,7 @@ internal static class VirtualDiskIdentity
         if (actual.NativeIdVersion != IdentifierVersion(r.Format)
             || !Guid.TryParseExact(actual.NativeId, "N", out Guid parsed)
             || parsed == Guid.Empty
-            || actual.Capacity < 134217728L
+            || actual.Capacity < VirtualDiskPolicy.MinimumCapacity
             || actual.Capacity % 512L != 0
             || actual.Capacity > VirtualDiskPolicy.MaximumCapacity(long.MaxValue, r.Format, r.FileSystem))
         {
