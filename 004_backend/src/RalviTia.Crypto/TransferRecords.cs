@@ -4,7 +4,6 @@ using System.Formats.Asn1;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Win32.SafeHandles;
-using RalviTia.Crypto;
 
 namespace RalviTia.Crypto;
 

@@ -93,9 +93,9 @@ internal sealed class VaultStore : IDisposable
     {
         lock (gate) { Check(); token.ThrowIfCancellationRequested();
         if (!GetInfo<bool>("space-saving-export") || node.Directory || hash.Length != 64 || !hash.All(Uri.IsHexDigit)) throw new InvalidOperationException("A liberação exige uma restauração conferida.");
-        var couldBeNewExport = ReleasedProof(node);
-        if (couldBeNewExport is not null && couldBeNewExport.Hash != hash) throw new CryptographicException("O arquivo restaurado mudou.");
-        if (couldBeNewExport is null) PutInfo("export-released/" + node.Id, new ExportReleaseProof(node.Length, hash));
+        var released = ReleasedProof(node);
+        if (released is not null && released.Hash != hash) throw new CryptographicException("O arquivo restaurado mudou.");
+        if (released is null) PutInfo("export-released/" + node.Id, new ExportReleaseProof(node.Length, hash));
         while (true) { token.ThrowIfCancellationRequested(); using var tx = db.BeginTransaction(); using var cmd = db.CreateCommand(); cmd.Transaction = tx; cmd.CommandText = "DELETE FROM blocks WHERE node=$id AND number IN (SELECT number FROM blocks WHERE node=$id LIMIT 16)"; cmd.Parameters.AddWithValue("$id", node.Id); int deleted = cmd.ExecuteNonQuery(); tx.Commit(); ReclaimSpace(token); progress?.Invoke(); if (deleted == 0) break; }
     } }
     void ReclaimSpace(CancellationToken token) { while (true) { token.ThrowIfCancellationRequested(); using var cmd = db.CreateCommand(); cmd.CommandText = "PRAGMA freelist_count"; var before = Convert.ToInt64(cmd.ExecuteScalar()); if (before == 0) break; Exec("PRAGMA incremental_vacuum(64)"); cmd.CommandText = "PRAGMA freelist_count"; if (Convert.ToInt64(cmd.ExecuteScalar()) >= before) break; } }

@@ -12,7 +12,7 @@ internal static class TransferSpace
     public static long EncodedBytes(long length)
     {
         if (length < 0) throw new InvalidDataException("Tamanho inválido.");
-        return checked((length / 65536L + (length % 65536L != 0 ? 1 : 0)) * EncodedBlockBudget);
+        return checked((length / VaultStore.BlockSize + (length % VaultStore.BlockSize != 0 ? 1 : 0)) * EncodedBlockBudget);
     }
     public static TransferSource Scan(string root, IPreservedStreamAccess? streams, CancellationToken token)
     {
@@ -34,7 +34,7 @@ internal static class TransferSpace
         foreach (var file in files)
         {
             long encodedBytes = EncodedBytes(file.Length);
-            long sparseFree = (((int)file.Attributes) & ((int)FileAttributes.SparseFile | (int)FileAttributes.Compressed)) == 0 ? file.Length : 0;
+            long sparseFree = ((FileAttributes)file.Attributes & (FileAttributes.SparseFile | FileAttributes.Compressed)) == 0 ? file.Length : 0;
             logical = checked(logical + file.Length); encoded = checked(encoded + encodedBytes);
             encodedDiff = checked(encodedDiff + (encodedBytes - sparseFree));
             maxEncoded = Math.Max(maxEncoded, encodedBytes); maxFile = Math.Max(maxFile, file.Length);

@@ -12,19 +12,19 @@ internal sealed record NamedDataPath(string BaseName, string? StreamName)
             return new NamedDataPath(path, null);
         }
         if (separator < path.LastIndexOf('\\')) throw new UnauthorizedAccessException("Caminho de fluxo inválido.");
-        string user = path[..separator];
-        VaultStore.Parts(user);
-        string service = path[(separator + 1)..];
-        int type = service.IndexOf(':');
-        if (type >= 0)
+        string baseName = path[..separator];
+        VaultStore.Parts(baseName);
+        string streamName = path[(separator + 1)..];
+        int typeSeparator = streamName.IndexOf(':');
+        if (typeSeparator >= 0)
         {
-            if (!string.Equals(service[type..], ":$DATA", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(streamName[typeSeparator..], ":$DATA", StringComparison.OrdinalIgnoreCase))
                 throw new UnauthorizedAccessException("Tipo de fluxo inválido.");
-            service = service[..type];
-            if (service.Length == 0) return new NamedDataPath(user, null);
+            streamName = streamName[..typeSeparator];
+            if (streamName.Length == 0) return new NamedDataPath(baseName, null);
         }
-        if (service.Length == 0 || service.Length > 255 || service.Any(x => x < ' ' || "<>:\"|?*\\/".Contains(x)))
+        if (streamName.Length == 0 || streamName.Length > 255 || streamName.Any(x => x < ' ' || "<>:\"|?*\\/".Contains(x)))
             throw new UnauthorizedAccessException("Nome de fluxo inválido.");
-        return new NamedDataPath(user, service);
+        return new NamedDataPath(baseName, streamName);
     }
 }
