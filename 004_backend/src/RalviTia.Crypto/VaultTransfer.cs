@@ -269,7 +269,7 @@ internal static class VaultTransfer
             throw new IOException("A origem recebeu novos arquivos. Eles foram preservados.");
         }
 
-        VaultNode rootNode = store.Get("00000000000000000000000000000000");
+        VaultNode rootNode = store.Get(VaultStore.RootId);
         Dictionary<string, byte[]>? currentRootStreams = ReadStreams(root, streams, token);
         try
         {
@@ -322,7 +322,7 @@ internal static class VaultTransfer
         var result = new List<(string Path, VaultNode Node)>();
         var stack = new Stack<(string Path, VaultNode Node)>();
         var visited = new HashSet<string>();
-        stack.Push((".", store.Get("00000000000000000000000000000000")));
+        stack.Push((".", store.Get(VaultStore.RootId)));
 
         while (stack.TryPop(out var item))
         {
