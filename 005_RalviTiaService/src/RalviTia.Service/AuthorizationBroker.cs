@@ -52,9 +52,9 @@ internal sealed class AuthorizationBroker
         if (rejectedUntil.TryGetValue(key, out var retryAt) && DateTimeOffset.UtcNow < retryAt)
             return null;
         var item = CreateRequest(folderId, session, attempted, pid);
-        var existing2 = pending.GetOrAdd(key, item);
-        if (!ReferenceEquals(existing2, item)) item.Cancel.Dispose();
-        try { return existing2.Decision.Value.GetAwaiter().GetResult(); }
+        var waiting = pending.GetOrAdd(key, item);
+        if (!ReferenceEquals(waiting, item)) item.Cancel.Dispose();
+        try { return waiting.Decision.Value.GetAwaiter().GetResult(); }
         catch (OperationCanceledException) { return null; }
     }
 

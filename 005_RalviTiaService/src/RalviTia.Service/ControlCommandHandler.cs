@@ -197,7 +197,7 @@ internal sealed class ControlCommandHandler
                     return new(0, "Conferência iniciada em segundo plano. Acompanhe em Progresso das operações.");
                 }
             case "save-settings":
-                if (request.PasswordTimeoutSeconds is < 5 or > 90)
+                if (request.PasswordTimeoutSeconds is < AppSettings.MinimumPasswordTimeoutSeconds or > AppSettings.MaximumPasswordTimeoutSeconds)
                 {
                     return new(1, "Escolha um prazo entre 5 e 90 segundos.");
                 }

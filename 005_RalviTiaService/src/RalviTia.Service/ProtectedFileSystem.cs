@@ -46,10 +46,10 @@ internal sealed class ProtectedFileSystem : Ptfs
     public void CancelUnmount() { lock (lifecycle) unmounting = false; }
 
 #pragma warning disable CA1416
-    public override int Init(object host0)
+    public override int Init(object value)
     {
-        base.Init(host0);
-        FileSystemHost host = (FileSystemHost)host0;
+        base.Init(value);
+        FileSystemHost host = (FileSystemHost)value;
         host.IrpTimeout = 120000;
         host.FileInfoTimeout = 0;
         host.SecurityTimeout = 0;

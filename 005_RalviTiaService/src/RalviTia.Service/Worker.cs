@@ -328,11 +328,11 @@ internal sealed class Worker : BackgroundService
         if (!File.Exists(tray)) return;
         foreach (int session in SessionLauncher.GetActiveSessionIds())
         {
-            bool pendingSenha = Directory.EnumerateFiles(dataDirectory,
+            bool pendingPassword = Directory.EnumerateFiles(dataDirectory,
                 $"unlock-request-{session}-*.json").Any();
-            bool protectedByUser = WindowsSessionStartup.IsSuppressed(session);
+            bool suppressedByUser = WindowsSessionStartup.IsSuppressed(session);
             if (!TrayStartupPolicy.ShouldLaunch(
-                SessionLauncher.StartsWithWindows(session), protectedByUser, pendingSenha)) continue;
+                SessionLauncher.StartsWithWindows(session), suppressedByUser, pendingPassword)) continue;
             bool already = Process.GetProcessesByName("RalviTia.Tray").Any(p =>
             {
                 try { using (p) return p.SessionId == session &&
