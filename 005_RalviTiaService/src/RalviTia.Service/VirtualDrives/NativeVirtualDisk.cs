@@ -33,7 +33,7 @@ internal static class NativeVirtualDisk
         return handle;
     }
 
-    public static (string Format, long Capacity, int MinimumVersion, string Detail) Information(SafeFileHandle handle, string path, bool legacyIdentifier = false)
+    public static (string NativeId, long Capacity, int NativeIdVersion, string LegacyNativeId) Information(SafeFileHandle handle, string path, bool legacyIdentifier = false)
     {
         long capacity = checked((long)BitConverter.ToUInt64(Query(handle, 1, path), 8));
         uint device = BitConverter.ToUInt32(Query(handle, 6, path), 8);
@@ -43,7 +43,7 @@ internal static class NativeVirtualDisk
         return (Id(14), capacity, 14, legacyIdentifier ? Id(2) : "");
     }
 
-    public static (string Format, long Capacity, int MinimumVersion, string Detail) Create(string path, Guid id, long capacity, bool dynamic,
+    public static (string NativeId, long Capacity, int NativeIdVersion, string LegacyNativeId) Create(string path, Guid id, long capacity, bool dynamic,
         Action<VirtualDiskProgress> report, Action created, CancellationToken token)
     {
         var type = Type(path);

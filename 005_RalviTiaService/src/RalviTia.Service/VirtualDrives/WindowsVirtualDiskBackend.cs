@@ -42,7 +42,7 @@ internal sealed class WindowsVirtualDiskBackend : IVirtualDiskBackend
         ImageSafety.CheckReadable(probe);
         using var h = NativeVirtualDisk.Open(path, true);
         var i = NativeVirtualDisk.Information(h, path);
-        return new ImageInformation(ImageSafety.ReadIdentity(path), i.Format, i.Capacity, NativeVirtualDisk.PhysicalPath(h) is not null, i.MinimumVersion, "");
+        return new ImageInformation(ImageSafety.ReadIdentity(path), i.NativeId, i.Capacity, NativeVirtualDisk.PhysicalPath(h) is not null, i.NativeIdVersion, "");
     }
 
     private static async Task<List<VirtualDiskVolume>> QueryVolumes(
@@ -97,8 +97,8 @@ internal sealed class WindowsVirtualDiskBackend : IVirtualDiskBackend
             var information = await Task.Run(() => NativeVirtualDisk.Create(r.ImagePath, Guid.ParseExact(r.Id, "N"), r.Capacity,
                 r.Dynamic, report, () => { r.ImageIdentity = ImageSafety.ReadIdentity(r.ImagePath); report(new VirtualDiskProgress("Imagem nova identificada; criação em andamento")); }, token), token);
             VerifyFileIdentity(r, true);
-            VirtualDiskIdentity.CaptureCreated(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), information.Format,
-                information.Capacity, false, information.MinimumVersion, ""));
+            VirtualDiskIdentity.CaptureCreated(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), information.NativeId,
+                information.Capacity, false, information.NativeIdVersion, ""));
             var info = new FileInfo(r.ImagePath);
             var acl = info.GetAccessControl(); acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(r.OwnerSid), FileSystemRights.FullControl, AccessControlType.Allow));
             info.SetAccessControl(acl);
@@ -108,12 +108,12 @@ internal sealed class WindowsVirtualDiskBackend : IVirtualDiskBackend
         else if (r.ImageIdentity.Length == 0)
             throw new IOException("O destino já existe, mas sua criação não pôde ser identificada no cadastro. Ele foi preservado e não será formatado. Inspecione a imagem pelo Windows ou escolha outro arquivo.");
         VerifyFileIdentity(r);
-        (string Format, long Capacity, int MinimumVersion, string Detail) known;
+        (string NativeId, long Capacity, int NativeIdVersion, string LegacyNativeId) known;
         using (var probe = NativeVirtualDisk.Open(r.ImagePath, true))
         {
             known = NativeVirtualDisk.Information(probe, r.ImagePath);
             if (known.Capacity != r.Capacity) throw new IOException("O tamanho da criação pendente foi alterado. A imagem foi preservada.");
-            VirtualDiskIdentity.CaptureCreated(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), known.Format, known.Capacity, false, known.MinimumVersion, ""));
+            VirtualDiskIdentity.CaptureCreated(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), known.NativeId, known.Capacity, false, known.NativeIdVersion, ""));
         }
         var handle = OpenAttached(r);
 
@@ -121,8 +121,8 @@ internal sealed class WindowsVirtualDiskBackend : IVirtualDiskBackend
         r.Volumes = await QueryVolumes(r, handle, token, true, report: report);
         VerifyFileIdentity(r);
         var current = NativeVirtualDisk.Information(handle, r.ImagePath);
-        VirtualDiskIdentity.CaptureCreated(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), current.Format, current.Capacity,
-            true, current.MinimumVersion, ""));
+        VirtualDiskIdentity.CaptureCreated(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), current.NativeId, current.Capacity,
+            true, current.NativeIdVersion, ""));
         if (r.Volumes.Count != 1) throw new IOException("A imagem nova não contém a partição de dados esperada.");
         r.SelectedPartition = r.Volumes[0].Partition;
         var v = r.Volumes[0];
@@ -191,7 +191,7 @@ internal sealed class WindowsVirtualDiskBackend : IVirtualDiskBackend
         using (var probe = NativeVirtualDisk.Open(r.ImagePath, true))
         {
             var last = NativeVirtualDisk.Information(probe, r.ImagePath);
-            VirtualDiskIdentity.CaptureCreated(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), last.Format, last.Capacity, true, last.MinimumVersion, ""));
+            VirtualDiskIdentity.CaptureCreated(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), last.NativeId, last.Capacity, true, last.NativeIdVersion, ""));
         }
         foreach (var volume in r.Volumes) { volume.Protection = r.Encryption; volume.Locked = r.Encryption == "bitlocker"; }
         VirtualDiskProtectionCache.Remember(r, r.Volumes);
@@ -408,8 +408,8 @@ internal sealed class WindowsVirtualDiskBackend : IVirtualDiskBackend
         using var copy = HoldChangedCopy(r);
         using var probe = NativeVirtualDisk.Open(r.ImagePath, true, copy is not null);
         var info = NativeVirtualDisk.Information(probe, r.ImagePath, r.NativeIdVersion is 0 or 2);
-        if (!CompareCurrentImage(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), info.Format, info.Capacity,
-            NativeVirtualDisk.PhysicalPath(probe) is not null, info.MinimumVersion, info.Item4), allowFileIdentityRefresh))
+        if (!CompareCurrentImage(r, new ImageInformation(ImageSafety.ReadIdentity(r.ImagePath), info.NativeId, info.Capacity,
+            NativeVirtualDisk.PhysicalPath(probe) is not null, info.NativeIdVersion, info.LegacyNativeId), allowFileIdentityRefresh))
             throw new VirtualDiskMetadataChangedException(r.MetadataChangeDetail + " Use Corrigir antes de montar novamente. O arquivo e o cadastro foram preservados.");
     }
 
@@ -478,7 +478,7 @@ internal sealed class WindowsVirtualDiskBackend : IVirtualDiskBackend
         var info = NativeVirtualDisk.Information(probe, r.ImagePath, r.NativeIdVersion is 0 or 2);
         var attached = NativeVirtualDisk.PhysicalPath(probe) is not null;
         CompareCurrentImage(r, new ImageInformation(
-            ImageSafety.ReadIdentity(r.ImagePath), info.Format, info.Capacity, attached, info.MinimumVersion, info.Item4), true);
+            ImageSafety.ReadIdentity(r.ImagePath), info.NativeId, info.Capacity, attached, info.NativeIdVersion, info.LegacyNativeId), true);
         if (!attached)
         {
             CloseOwnMount(r); VirtualDiskReconciliation.Apply(r, false, []); ReleaseHandles(r);
