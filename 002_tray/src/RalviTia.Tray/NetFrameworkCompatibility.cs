@@ -74,6 +74,3 @@ namespace System.Security.Cryptography
         }
     }
 }
-
-// O painel não usa nada deste espaço de nomes; IStartupRepairHost.cs o importa.
-namespace RalviTia.IpcProtocol { }

@@ -1,5 +1,3 @@
-using RalviTia.IpcProtocol;
-
 namespace RalviTia;
 
 internal interface IStartupRepairHost
