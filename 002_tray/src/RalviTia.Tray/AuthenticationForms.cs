@@ -69,8 +69,8 @@ namespace RalviTia.Tray
         {
             ApplicationConfiguration.Initialize();
 
-            var startingInstaller=Path.Combine(AppPaths.DataDirectory,"upgrade-pending.json");
-            if(File.Exists(startingInstaller))
+            var upgradeMarker=Path.Combine(AppPaths.DataDirectory,"upgrade-pending.json");
+            if(File.Exists(upgradeMarker))
             {
                 AccessibleMessage.Show("Há uma atualização em andamento ou incompleta. Termine a instalação ou execute novamente o instalador. Seus cofres continuam preservados.","RalviTia",
                     MessageBoxButtons.OK,MessageBoxIcon.Information,MessageBoxDefaultButton.Button1);
@@ -226,7 +226,6 @@ namespace RalviTia.Tray
 
         private sealed class Entry(ProtectedFolderRecord folder,string caption)
         {
-            private readonly string caption=caption;
             public ProtectedFolderRecord Folder{get;set;}=folder;
             public override string ToString()=>caption;
         }
