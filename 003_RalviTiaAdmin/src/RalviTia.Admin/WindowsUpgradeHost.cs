@@ -48,8 +48,6 @@ internal sealed class WindowsUpgradeHost(string targetDirectory, int installerPi
         "RalviTia.Service.exe"
     ];
 
-    private int installerPid = installerPid;
-
     public string DataDirectory => StateStore.DataDirectory;
 
     public string TargetDirectory { get; } = Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetDirectory));
