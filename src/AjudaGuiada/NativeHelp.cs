@@ -61,10 +61,10 @@ public static class HelpPlatform
 /// <summary>Opera de forma inerte quando UIA não está instalado ou quando a plataforma não é Windows.</summary>
 [ComVisible(true)]
 [ClassInterface(ClassInterfaceType.None)]
-public sealed class HelpNotificationProvider : IHelpNotificationProvider, IDisposable
+public sealed class HelpNotificationProvider : IRawElementProviderSimple, IDisposable
 {
     private readonly Control control;
-    private IHelpNotificationProvider host;
+    private IRawElementProviderSimple host;
 
     [DllImport("uiautomationcore.dll")] static extern int UiaHostProviderFromHwnd(IntPtr window, out IntPtr provider);
 
@@ -80,7 +80,7 @@ public sealed class HelpNotificationProvider : IHelpNotificationProvider, IDispo
         if (propertyId == IsEnabled || propertyId == IsControlElement || propertyId == IsContentElement) return true;
         return null;
     }
-    public IHelpNotificationProvider HostRawElementProvider
+    public IRawElementProviderSimple HostRawElementProvider
     {
         get
         {
@@ -90,7 +90,7 @@ public sealed class HelpNotificationProvider : IHelpNotificationProvider, IDispo
             {
                 try
                 {
-                    host = (IHelpNotificationProvider)Marshal.GetObjectForIUnknown(value);
+                    host = (IRawElementProviderSimple)Marshal.GetObjectForIUnknown(value);
                 }
                 finally { Marshal.Release(value); }
             }
@@ -111,9 +111,9 @@ public sealed class HelpNotificationControl : Control
 
     [DllImport("uiautomationcore.dll")]
     static extern IntPtr UiaReturnRawElementProvider(IntPtr window, IntPtr wParam, IntPtr lParam,
-        [MarshalAs(UnmanagedType.Interface)] IHelpNotificationProvider provider);
+        [MarshalAs(UnmanagedType.Interface)] IRawElementProviderSimple provider);
     [DllImport("uiautomationcore.dll", CharSet = CharSet.Unicode)]
-    static extern int UiaRaiseNotificationEvent([MarshalAs(UnmanagedType.Interface)] IHelpNotificationProvider provider,
+    static extern int UiaRaiseNotificationEvent([MarshalAs(UnmanagedType.Interface)] IRawElementProviderSimple provider,
         int kind, int processing, [MarshalAs(UnmanagedType.BStr)] string text, [MarshalAs(UnmanagedType.BStr)] string activity);
 
     public HelpNotificationControl()

@@ -4,7 +4,7 @@ namespace AjudaGuiada;
 [ComVisible(true)]
 [Guid("d6dd68d1-86fd-4332-8666-9abedea2d24c")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-public interface IHelpNotificationProvider
+public interface IRawElementProviderSimple
 {
     int ProviderOptions { get; }
 
@@ -14,7 +14,7 @@ public interface IHelpNotificationProvider
     [return: MarshalAs(UnmanagedType.Struct)]
     object? GetPropertyValue(int propertyId);
 
-    IHelpNotificationProvider? HostRawElementProvider
+    IRawElementProviderSimple? HostRawElementProvider
     {
         [return: MarshalAs(UnmanagedType.Interface)]
         get;
