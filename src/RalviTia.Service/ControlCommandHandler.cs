@@ -19,7 +19,7 @@ internal sealed class ControlCommandHandler
         }
         catch (CloudRiskConsentRequiredException exception)
         {
-            return new(73, exception.Message);
+            return new(CloudRiskPolicy.ConfirmationRequiredCode, exception.Message);
         }
     }
 
