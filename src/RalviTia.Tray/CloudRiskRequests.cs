@@ -7,7 +7,7 @@ namespace RalviTia.Tray;
         {
             request.CloudRiskAcknowledged = false;
             var response = await ServiceClient.SendAsync(request, token);
-            if (response.Code != 73) return response;
+            if (response.Code != CloudRiskPolicy.ConfirmationRequiredCode) return response;
             if (!CloudRiskWarning.Confirm(owner, response.Message))
                 return new(2, "Operação cancelada antes de mover os dados.");
 
