@@ -147,7 +147,7 @@ internal static class StorageLayout
         var allowed=all.Where(r=>r.AccessControlType==AccessControlType.Allow).ToArray();
         var denied=all.Where(r=>r.AccessControlType==AccessControlType.Deny).ToArray();
         return allowed.Length==2 && denied.Length<=1 &&
-            denied.All(r=>r.IdentityReference.Value=="S-1-5-4" && r.FileSystemRights==(
+            denied.All(r=>r.IdentityReference.Value==VaultAccess.InteractiveSid && r.FileSystemRights==(
                 FileSystemRights.DeleteSubdirectoriesAndFiles|FileSystemRights.Delete)) &&
             allowed.All(r=>r.FileSystemRights==FileSystemRights.FullControl &&
                 r.InheritanceFlags==(InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit) &&
