@@ -1013,7 +1013,7 @@ internal static class VaultTransfer
         long required = checked(
             (economizeSpace
                 ? Math.Min(destinationBytes, checked(maxRemaining + immediateSaving))
-                : destinationBytes) + 64L * 1024 * 1024);
+                : destinationBytes) + TransferSpace.Reserve);
         long free = (available ?? (() => TransferSpace.Available(root))).Invoke();
         return new TransferSpaceEstimate(
             sourceBytes, maxFile, files, required, free, economizeSpace);
