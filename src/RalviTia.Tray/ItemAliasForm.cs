@@ -5,7 +5,7 @@ namespace RalviTia.Tray;
 
 internal sealed class ItemAliasForm : AccessibleForm
 {
-    private readonly TextBox alias = AccessibleForm.AccessibleTextBox(MainForm.L("Apelido no container remoto", "Remote container alias"), 200, ItemAliasStore.DefaultAlias);
+    private readonly TextBox alias = AccessibleForm.AccessibleTextBox(MainForm.L("Apelido no container remoto", "Remote container alias"), ItemAliasStore.MaximumLength, ItemAliasStore.DefaultAlias);
     public string? Alias { get; private set; }
 
     public ItemAliasForm(string path, string currentAlias)

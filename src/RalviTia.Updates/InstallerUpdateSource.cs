@@ -101,7 +101,7 @@ internal sealed class InstallerUpdateSource : IUpdateSource, IDisposable
             return candidate;
         }
         var contentLength = response.Content.Headers.ContentLength;
-        if (contentLength > 16 * 1024)
+        if (contentLength > UpdateRelease.MaximumSize)
             throw new InvalidDataException("O arquivo de atualização ultrapassa o tamanho permitido.");
         using var input = await response.Content.ReadAsStreamAsync(token);
         using var bytes = new MemoryStream();
@@ -111,7 +111,7 @@ internal sealed class InstallerUpdateSource : IUpdateSource, IDisposable
             var count = await input.ReadAsync(buffer, token);
             if (count == 0)
                 break;
-            if (bytes.Length + count > 16 * 1024)
+            if (bytes.Length + count > UpdateRelease.MaximumSize)
                 throw new InvalidDataException("O arquivo de atualização ultrapassa o tamanho permitido.");
             bytes.Write(buffer, 0, count);
         }
