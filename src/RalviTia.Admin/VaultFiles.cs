@@ -4,6 +4,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using Microsoft.Win32.SafeHandles;
+using RalviTia.Crypto;
 
 namespace RalviTia.Admin;
 
@@ -48,7 +49,7 @@ internal static class VaultFiles
             if(validateEncryptionMetadata)
             {
                 EnsureNoExtendedAttributes(path);
-                (streamAccess??=new NtfsStreams(5)).Validate(path,token);
+                (streamAccess??=new NtfsStreams(VaultHeader.LatestFormat)).Validate(path,token);
             }
             if(!directory)
             {
