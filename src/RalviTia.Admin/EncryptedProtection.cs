@@ -8,8 +8,8 @@ internal static class EncryptedProtection
     {
         using var source = FolderProtection.ValidateRoot(input, session, callerSid, cloudRiskAcknowledged: cloudRiskAcknowledged);
         string root = source.Path;
-        var state = StateStore.Load();
-        if (state.Any(x => Overlap(root, x.Path) || Overlap(root, x.StoragePath) || Overlap(root, x.StagingPath))) throw new IOException("O caminho se sobrepõe a uma proteção existente.");
+        void RequireFree(List<ProtectedFolderRecord> state) { if (state.Any(x => Overlap(root, x.Path) || Overlap(root, x.StoragePath) || Overlap(root, x.StagingPath))) throw new IOException("O caminho se sobrepõe a uma proteção existente."); }
+        RequireFree(StateStore.Load());
         string id = Guid.NewGuid().ToString("N");
         source.VerifyUnchanged();
         var dest = StorageLayout.Create(root, id, true);
@@ -25,7 +25,7 @@ internal static class EncryptedProtection
             VaultHeader.CreateWithMasterRecovery(id, key, SecretStore.MasterRecovery(), folderPassword, recovery).Save(r.StoragePath);
             using(new VaultStore(r.StoragePath,id,key,true)){}
             SecretStore.SetFolderPassword(id,folderPassword);
-            Locked(()=>{var s=StateStore.Load(); if(s.Any(x=>Overlap(root,x.Path)||Overlap(root,x.StoragePath)||Overlap(root,x.StagingPath))) throw new IOException("O caminho se sobrepõe a uma proteção existente."); s.Add(r); StateStore.Save(s);});
+            Locked(()=>{var s=StateStore.Load(); RequireFree(s); s.Add(r); StateStore.Save(s);});
             return r;
         }
         catch

@@ -201,7 +201,7 @@ internal sealed class VirtualDiskOpenWizard : AccessibleForm
         next.Enabled = !busy && step < 4;
         next.Text = step == 3 ? "Concluir" : "Avançar >";
         cancel.Text = completed ? "OK" : started ? "Continuar em segundo plano" : "Cancelar";
-        AcceptButton = step == 3 ? next : completed ? cancel : next;
+        AcceptButton = completed && step != 3 ? cancel : next;
         if (step == 3)
             review.Text = $"Imagem: {current?.ImagePath}{Environment.NewLine}{Volume}{Environment.NewLine}Unidade escolhida: {letter.SelectedItem}:{Environment.NewLine}Proteção: {(RequiresPassword ? "A senha/recuperação será usada somente para abrir esta unidade" : "Sem criptografia; não pede senha")}{Environment.NewLine}{Environment.NewLine}Concluir monta a unidade. A imagem permanece na lista após desmontar ou ejetar.";
         if (focus) { Notify(heading.Text); (step switch { 0 => (Control)path, 1 => partition, 2 => password, 3 => review, _ => progress }).Focus(); }
